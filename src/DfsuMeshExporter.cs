@@ -331,8 +331,8 @@ namespace LANNOLOR.FloodMapping.Engine
                 || SelectedItemNumber > DfsuInstance.ItemInfo.Count)
                 return 0;
             IDfsSimpleDynamicItemInfo dfsItem = DfsuInstance.ItemInfo[SelectedItemNumber - 1];
-            if (dfsItem.Quantity.Item == (int)DfsuItems.WaterLevel
-                || dfsItem.Quantity.Item == (int)DfsuItems.FloodWaterLevel)
+            if ((int)dfsItem.Quantity.Item == (int)DfsuItems.WaterLevel
+                || (int)dfsItem.Quantity.Item == (int)DfsuItems.FloodWaterLevel)
                 return SelectedItemNumber;
             return 0;
         }
@@ -349,7 +349,7 @@ namespace LANNOLOR.FloodMapping.Engine
                 || SelectedItemNumber > DfsuInstance.ItemInfo.Count)
                 return 0;
             IDfsSimpleDynamicItemInfo dfsItem = DfsuInstance.ItemInfo[SelectedItemNumber - 1];
-            if (dfsItem.Quantity.Item == (int)DfsuItems.WaterDepth)
+            if ((int)dfsItem.Quantity.Item == (int)DfsuItems.WaterDepth)
                 return SelectedItemNumber;
             return 0;
         }

@@ -5,7 +5,6 @@ using LANNOLOR.Generic.MikeZero.DFS;
 using LANNOLOR.Generic.MikeZero.DFS.dfs123;
 using LANNOLOR.MHydro.CatchmentDelineation.Data;
 using LANNOLOR.Solutions.GISManager.Common;
-using LANNOLOR.Solutions.GISManager.Interfaces;
 using LANNOLOR.Generic.MikeZero;
 using System.IO;
 using LANNOLOR.Generic.MikeZero.DFS.Converters;
@@ -66,7 +65,7 @@ namespace LANNOLOR.FloodMapping.Engine
                 Dfs2BathyFile = new Dfs2File(file);
                 foreach (IDfsSimpleDynamicItemInfo info in Dfs2BathyFile.ItemInfo)
                 {
-                    if (info.Quantity.Item == (int)DfsBathyItems.ItemInfo && info.ItemNumber == itemNo)
+                    if ((int)info.Quantity.Item == (int)DfsBathyItems.ItemInfo && info.ItemNumber == itemNo)
                     {
                         // Only the first time step of the chosen item is read.
                         DynBathyItem = Dfs2BathyFile.ReadItemTimeStep(itemNo, 0); //here may be wrong: if the layer number larger than 0, the data is invalid
@@ -94,7 +93,7 @@ namespace LANNOLOR.FloodMapping.Engine
             // once it runs past the last item.
             while (((item = Dfs2BathyFile.ReadStaticItem(i)) != null))
             {
-                if (item.Quantity.Item == (int)DfsBathyItems.ItemInfo)
+                if ((int)item.Quantity.Item == (int)DfsBathyItems.ItemInfo)
                 {
                     BathyItem = item;
                     break;
@@ -109,7 +108,7 @@ namespace LANNOLOR.FloodMapping.Engine
             {
                 foreach (IDfsSimpleDynamicItemInfo info in Dfs2BathyFile.ItemInfo)
                 {
-                    if (info.Quantity.Item == (int)DfsBathyItems.ItemInfo)
+                    if ((int)info.Quantity.Item == (int)DfsBathyItems.ItemInfo)
                         DynBathyItem = Dfs2BathyFile.ReadItemTimeStep(num, 0);
                     num++;
                 }

@@ -18,7 +18,6 @@ using Point = LANNOLOR.Solutions.GISManager.Common.Point;
 using LANNOLOR.TriangleMesh.Data;
 
 using LANNOLOR.Projections;
-using LANNOLOR.FloodWorkbenchEditor.Data;
 
 namespace LANNOLOR.FloodMapping.Engine
 {

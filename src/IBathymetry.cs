@@ -1,16 +1,6 @@
 namespace LANNOLOR.FloodMapping.Engine
 {
     /// <summary>
-    /// Ground level lookup for mesh nodes; GetBathyDeleteValue returns the value that marks a
-    /// missing level.
-    /// </summary>
-    public interface IBathymetryHandler
-    {
-        float GetBathyDeleteValue();
-        float GetZValue(double x, double y);
-    }
-
-    /// <summary>
     /// The extent of a data.
     /// </summary>
     public interface IHasRect

@@ -45,13 +45,13 @@ namespace LANNOLOR.FloodMapping.Engine
         }
         public void Log(System.Object sender, LogEventArgs e)
         {
-            // A Progress log keeps only progress messages, and an All log keeps everything else,
-            // each with a timestamp. For any other log type, nothing is added.
+            // A Progress log keeps only progress messages, and a Text log keeps everything else,
+            // each with a timestamp.
             if (e.Severity == LogSevertiy.ProgressInfo && TypeToLog == LogType.Progress)
             {
                 builder.AppendLine(e.Message);
             }
-            else if (e.Severity != LogSevertiy.ProgressInfo && TypeToLog == LogType.All)
+            else if (e.Severity != LogSevertiy.ProgressInfo && TypeToLog == LogType.Text)
             {
                 builder.AppendLine(DateTime.Now.ToString());
                 builder.AppendLine(e.Message);

@@ -17,7 +17,7 @@ namespace LANNOLOR.FloodMapping.Engine
             MeshBathyFile = new LANNOLOR.Generic.MikeZero.DFS.mesh.MeshFile();
             MeshBathyFile.Read(fileName); //reads the properties of the meshfile
             // Mesh files whose quantity is not bathymetry are rejected here.
-            if (MeshBathyFile.EumQuantity.Item != (int)DfsBathyItems.ItemInfo)
+            if ((int)MeshBathyFile.EumQuantity.Item != (int)DfsBathyItems.ItemInfo)
                 throw new Exception("Wrong bathymetry file: the mesh file should contain Bathymetry item");
             BathyValues = new Dictionary<KeyValuePair<double, double>, float>();
             MeshPoints = new MultipointShape();

@@ -24,7 +24,7 @@ namespace LANNOLOR.FloodMapping.Engine
 
         protected const float minAngle = 26;
 
-        protected const float DeleteValueFloat = 1e-35f;
+        protected readonly float DeleteValueFloat = 1e-35f;
 
         protected double[] m_MeshXList;
 
@@ -239,7 +239,7 @@ namespace LANNOLOR.FloodMapping.Engine
 
         public void Interpolate(string meshFile, string scatterFile, InterpolationOptionDef iOptionDef)
         {
-            XYZFile primFile = new XYZFile();
+            LANNOLOR.TriangleMesh.Data.XYZFile primFile = new LANNOLOR.TriangleMesh.Data.XYZFile();
             primFile.SetPath(scatterFile);
             primFile.SetProjection(this.ProjString, "");
             MeshData.ScatterDataFileList.Clear();
@@ -468,7 +468,7 @@ namespace LANNOLOR.FloodMapping.Engine
 
             float wl = FloodedAreas.GetZValue(x, y, timestep);
 
-            return wl == FloodedAreas.DeleteValueFloat ? MeshGenerator.DeleteValueFloat : wl;
+            return wl == FloodedAreas.DeleteValueFloat ? DeleteValueFloat : wl;
         }
 
         public List<float> GetFloodedAreaValue(double x, double y)

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Timers;
 using ThinkGeo.MapSuite.Core;
 using LANNOLOR.Generic.MikeZero;
-using LANNOLOR.Solutions.GISManager.Interfaces;
 using LANNOLOR.Generic.MikeZero.DFS.dfsu;
 using LANNOLOR.DHIfl;
 

@@ -1,16 +1,6 @@
-using LANNOLOR.FloodMapping.Data;
-using LANNOLOR.FloodWorkbenchEditor.Data;
-using LANNOLOR.FloodWorkbenchEditor.GIS;
-using LANNOLOR.FloodWorkbenchEditor.GIS.Common;
-using LANNOLOR.FloodWorkbenchEditor.GIS.Interface;
-using LANNOLOR.GIS.ThinkGeoProxy.Editor;
 using LANNOLOR.Mike1D.Generic;
 using LANNOLOR.Mike1D.ResultDataAccess;
-using LANNOLOR.MHydro.CatchmentDelineation.Processors;
 using LANNOLOR.Solutions.GISManager.Common;
-using LANNOLOR.Solutions.GISManager.Common.Data;
-using LANNOLOR.Solutions.GISManager.Common.Model;
-using LANNOLOR.Solutions.GISManager.Model;
 using System;
 using System.Collections.Generic;
 using System.Linq;

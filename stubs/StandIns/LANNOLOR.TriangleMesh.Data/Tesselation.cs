@@ -1,0 +1,297 @@
+// Stand-in for the absent mesh library's mesh generator (LANNOLOR.TriangleMesh.Data.Tesselation):
+// a plain triangulation over NetTopologySuite's conforming Delaunay triangulation, not a rebuilt
+// quality mesh generator. The minimum angle is kept but not used.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using NetTopologySuite.Algorithm;
+using NetTopologySuite.Algorithm.Locate;
+using NetTopologySuite.Densify;
+using NetTopologySuite.Geometries;
+using NetTopologySuite.Operation.Distance;
+using NetTopologySuite.Triangulate;
+
+namespace LANNOLOR.TriangleMesh.Data
+{
+    /// <summary>
+    /// The mesh generator's settings, and the generator used by MeshTriangles.FromTriangulateIOStruct.
+    /// </summary>
+    /// <remarks>
+    /// The inside of the first polygon's first arc is triangulated with every arc as a constraint.
+    /// With a maximum area, the arcs are split into pieces no longer than s = sqrt(maxArea) and a
+    /// regular grid of spacing s fills the inside, leaving out grid points nearer than 0.6 s to an
+    /// arc; triangles still larger than maxArea then get their centroid added, a few rounds at
+    /// most. With a maximum node count the spacing is widened until the points fit (no area
+    /// refinement then), down to the arcs' own points. With no maximum area, the arcs' points
+    /// alone are triangulated.
+    /// </remarks>
+    public static class Tesselation
+    {
+        private const double GridClearance = 0.6;
+        private const int RefinementRounds = 8;
+
+        private static double s_maxArea;
+        private static int s_maxNodes;
+
+        internal static float MinAngle { get; private set; }
+
+        /// <summary>
+        /// Sets the settings of the next meshes; a maxArea or maxNodes of 0 or less means no limit.
+        /// </summary>
+        public static void SetParameters(float minAngle, double maxArea, int maxNodes)
+        {
+            MinAngle = minAngle;
+            s_maxArea = maxArea;
+            s_maxNodes = maxNodes;
+        }
+
+        /// <summary>
+        /// Triangulates; false if the input cannot be triangulated.
+        /// </summary>
+        internal static bool Triangulate(MeshPointList points, List<MeshArc> arcs, MeshPolygonList polygons,
+            out List<MeshNode> nodes, out List<VertexElement> elements)
+        {
+            nodes = null;
+            elements = null;
+            try
+            {
+                return TriangulateCore(points, arcs, polygons, out nodes, out elements);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        private static bool TriangulateCore(MeshPointList points, List<MeshArc> arcs, MeshPolygonList polygons,
+            out List<MeshNode> nodes, out List<VertexElement> elements)
+        {
+            nodes = null;
+            elements = null;
+            if (polygons == null || polygons.Count == 0 || polygons[0].ArcList.Count == 0)
+            {
+                return false;
+            }
+
+            GeometryFactory factory = new GeometryFactory();
+            List<Coordinate> outerCoords = ArcCoordinates(polygons[0].ArcList[0]);
+            if (outerCoords.Count > 0 && !outerCoords[0].Equals2D(outerCoords[outerCoords.Count - 1]))
+            {
+                outerCoords.Add(outerCoords[0].Copy());
+            }
+            if (outerCoords.Count < 4)
+            {
+                return false;
+            }
+            Polygon outer = factory.CreatePolygon(outerCoords.ToArray());
+            if (!(outer.Area > 0))
+            {
+                return false;
+            }
+            IndexedPointInAreaLocator outerLocator = new IndexedPointInAreaLocator(outer);
+            Envelope extent = outer.EnvelopeInternal;
+            double tolerance = Math.Sqrt(extent.Width * extent.Width + extent.Height * extent.Height) * 1e-9;
+
+            // The given z of every point; other nodes get 0.
+            Dictionary<Coordinate, double> givenZ = new Dictionary<Coordinate, double>();
+            List<Coordinate> givenPoints = new List<Coordinate>();
+            foreach (MeshPoint point in points ?? new MeshPointList())
+            {
+                Coordinate c = new Coordinate(point.x, point.y);
+                givenZ[c] = point.z;
+                if (outerLocator.Locate(c) != Location.Exterior)
+                {
+                    givenPoints.Add(c);
+                }
+            }
+
+            // Every arc is a constraint; the union nodes crossing or overlapping arcs.
+            List<MeshArc> allArcs = new List<MeshArc>(arcs ?? new List<MeshArc>());
+            foreach (MeshArc arc in polygons.SelectMany(p => p.ArcList))
+            {
+                if (!allArcs.Contains(arc))
+                {
+                    allArcs.Add(arc);
+                }
+            }
+            List<Geometry> lines = new List<Geometry>();
+            foreach (MeshArc arc in allArcs)
+            {
+                List<Coordinate> coords = ArcCoordinates(arc);
+                if (coords.Count > 1)
+                {
+                    lines.Add(factory.CreateLineString(coords.ToArray()));
+                }
+            }
+            Geometry arcLines = factory.BuildGeometry(lines).Union();
+
+            // Spacing from the maximum area, widened while the points exceed the maximum node count.
+            double spacing = s_maxArea > 0 ? Math.Sqrt(s_maxArea) : 0;
+            bool coarsened = false;
+            Geometry constraints;
+            List<Coordinate> sites;
+            while (true)
+            {
+                constraints = spacing > 0 ? Densifier.Densify(arcLines, spacing) : arcLines;
+                sites = new List<Coordinate>(constraints.Coordinates);
+                sites.AddRange(givenPoints);
+                if (spacing > 0)
+                {
+                    sites.AddRange(GridPoints(factory, outerLocator, extent, constraints, spacing));
+                }
+                int count = new HashSet<Coordinate>(sites).Count;
+                if (s_maxNodes <= 0 || count <= s_maxNodes || spacing == 0)
+                {
+                    break;
+                }
+                coarsened = true;
+                spacing *= Math.Max(1.05, Math.Sqrt((double)count / s_maxNodes));
+                if (spacing > extent.Width + extent.Height)
+                {
+                    spacing = 0;
+                }
+            }
+            if (new HashSet<Coordinate>(sites).Count < 3)
+            {
+                return false;
+            }
+
+            List<Coordinate[]> triangles;
+            for (int round = 0; ; round++)
+            {
+                triangles = TriangulateInside(factory, sites, constraints, tolerance, outerLocator);
+                if (s_maxArea <= 0 || coarsened || round == RefinementRounds)
+                {
+                    break;
+                }
+                List<Coordinate[]> large = triangles.Where(t => Area(t) > s_maxArea).OrderByDescending(Area).ToList();
+                int room = large.Count;
+                if (s_maxNodes > 0)
+                {
+                    room = Math.Min(room, s_maxNodes - triangles.SelectMany(t => t).Distinct().Count());
+                }
+                if (room <= 0)
+                {
+                    break;
+                }
+                foreach (Coordinate[] t in large.Take(room))
+                {
+                    sites.Add(new Coordinate((t[0].X + t[1].X + t[2].X) / 3, (t[0].Y + t[1].Y + t[2].Y) / 3));
+                }
+            }
+            if (triangles.Count == 0)
+            {
+                return false;
+            }
+
+            // Nodes in order of first use; ID 1 on the outer boundary, 0 elsewhere.
+            IndexedFacetDistance boundaryDistance = new IndexedFacetDistance(outer.ExteriorRing);
+            Dictionary<Coordinate, MeshNode> nodeOf = new Dictionary<Coordinate, MeshNode>();
+            nodes = new List<MeshNode>();
+            elements = new List<VertexElement>(triangles.Count);
+            foreach (Coordinate[] t in triangles)
+            {
+                Triangle triangle = new Triangle();
+                for (int j = 0; j < 3; j++)
+                {
+                    MeshNode node;
+                    if (!nodeOf.TryGetValue(t[j], out node))
+                    {
+                        double z;
+                        givenZ.TryGetValue(t[j], out z);
+                        int id = boundaryDistance.IsWithinDistance(factory.CreatePoint(t[j]), tolerance) ? 1 : 0;
+                        node = new MeshNode(t[j].X, t[j].Y, (float)z, id);
+                        nodeOf.Add(t[j], node);
+                        nodes.Add(node);
+                    }
+                    triangle.GetRawData()[j] = node;
+                }
+                elements.Add(triangle);
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// The conforming Delaunay triangles whose centroid is inside the outer polygon, each as
+        /// three counter-clockwise corners.
+        /// </summary>
+        private static List<Coordinate[]> TriangulateInside(GeometryFactory factory, List<Coordinate> sites,
+            Geometry constraints, double tolerance, IPointOnGeometryLocator outerLocator)
+        {
+            ConformingDelaunayTriangulationBuilder builder = new ConformingDelaunayTriangulationBuilder();
+            builder.SetSites(factory.CreateMultiPointFromCoords(sites.ToArray()));
+            builder.Constraints = constraints;
+            builder.Tolerance = tolerance;
+            Geometry result = builder.GetTriangles(factory);
+
+            List<Coordinate[]> triangles = new List<Coordinate[]>();
+            for (int i = 0; i < result.NumGeometries; i++)
+            {
+                Coordinate[] ring = ((Polygon)result.GetGeometryN(i)).ExteriorRing.Coordinates;
+                Coordinate[] t = { ring[0], ring[1], ring[2] };
+                Coordinate centroid = new Coordinate((t[0].X + t[1].X + t[2].X) / 3, (t[0].Y + t[1].Y + t[2].Y) / 3);
+                if (Area(t) > 0 && outerLocator.Locate(centroid) == Location.Interior)
+                {
+                    if (Orientation.Index(t[0], t[1], t[2]) == OrientationIndex.Clockwise)
+                    {
+                        t = new[] { t[0], t[2], t[1] };
+                    }
+                    triangles.Add(t);
+                }
+            }
+            return triangles;
+        }
+
+        /// <summary>
+        /// The points of a regular grid of the given spacing inside the outer polygon, leaving out
+        /// those nearer than 0.6 spacing to a constraint.
+        /// </summary>
+        private static List<Coordinate> GridPoints(GeometryFactory factory, IPointOnGeometryLocator outerLocator,
+            Envelope extent, Geometry constraints, double spacing)
+        {
+            IndexedFacetDistance constraintDistance = new IndexedFacetDistance(constraints);
+            List<Coordinate> grid = new List<Coordinate>();
+            int nx = (int)Math.Ceiling(extent.Width / spacing);
+            int ny = (int)Math.Ceiling(extent.Height / spacing);
+            for (int row = 0; row < ny; row++)
+            {
+                for (int col = 0; col < nx; col++)
+                {
+                    Coordinate c = new Coordinate(extent.MinX + (col + 0.5) * spacing, extent.MinY + (row + 0.5) * spacing);
+                    if (outerLocator.Locate(c) == Location.Interior
+                        && !constraintDistance.IsWithinDistance(factory.CreatePoint(c), GridClearance * spacing))
+                    {
+                        grid.Add(c);
+                    }
+                }
+            }
+            return grid;
+        }
+
+        /// <summary>
+        /// The arc's points from first through verticies to last, without repeats in a row.
+        /// </summary>
+        private static List<Coordinate> ArcCoordinates(MeshArc arc)
+        {
+            List<MeshPoint> arcPoints = new List<MeshPoint>();
+            arcPoints.Add(arc.first);
+            arcPoints.AddRange(arc.verticies);
+            arcPoints.Add(arc.last);
+            List<Coordinate> coords = new List<Coordinate>();
+            foreach (MeshPoint p in arcPoints.Where(p => p != null))
+            {
+                Coordinate c = new Coordinate(p.x, p.y);
+                if (coords.Count == 0 || !coords[coords.Count - 1].Equals2D(c))
+                {
+                    coords.Add(c);
+                }
+            }
+            return coords;
+        }
+
+        private static double Area(Coordinate[] t)
+        {
+            return Math.Abs((t[1].X - t[0].X) * (t[2].Y - t[0].Y) - (t[2].X - t[0].X) * (t[1].Y - t[0].Y)) / 2;
+        }
+    }
+}
