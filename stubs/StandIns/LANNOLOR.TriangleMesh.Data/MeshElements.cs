@@ -83,7 +83,7 @@ namespace LANNOLOR.TriangleMesh.Data
         {
         }
 
-        protected VertexElement(int verticesCount)
+        private protected VertexElement(int verticesCount)
         {
             m_nodes = new TriNode[verticesCount];
         }

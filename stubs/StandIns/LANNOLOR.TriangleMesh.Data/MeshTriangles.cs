@@ -8,8 +8,8 @@ using LANNOLOR.Generic.MikeZero.DFS;
 namespace LANNOLOR.TriangleMesh.Data
 {
     /// <summary>
-    /// A mesh of triangles and quadrangles. Node IDs are boundary codes: 1 for a node on the outer
-    /// boundary, 0 for any other node.
+    /// A mesh of triangles and quadrangles. The nodes it makes get as ID a boundary code: 1 on the
+    /// outer boundary, 0 elsewhere (LoadMesh: the file's codes).
     /// </summary>
     public class MeshTriangles
     {

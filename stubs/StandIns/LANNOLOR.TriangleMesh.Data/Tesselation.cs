@@ -20,15 +20,14 @@ namespace LANNOLOR.TriangleMesh.Data
     /// The inside of the first polygon's first arc is triangulated with every arc as a constraint.
     /// With a maximum area, the arcs are split into pieces no longer than s = sqrt(maxArea) and a
     /// regular grid of spacing s fills the inside, leaving out grid points nearer than 0.6 s to an
-    /// arc; triangles still larger than maxArea then get their centroid added, a few rounds at
-    /// most. With a maximum node count the spacing is widened until the points fit (no area
-    /// refinement then), down to the arcs' own points. With no maximum area, the arcs' points
-    /// alone are triangulated.
+    /// arc; the few triangles still larger than maxArea (next to arcs) are split at their
+    /// centroid. With a maximum node count the spacing is widened until the nodes fit (no area
+    /// splits then), down to the arcs' own points. With no maximum area, the arcs' points alone
+    /// are triangulated.
     /// </remarks>
     public static class Tesselation
     {
         private const double GridClearance = 0.6;
-        private const int RefinementRounds = 8;
 
         private static double s_maxArea;
         private static int s_maxNodes;
@@ -105,18 +104,16 @@ namespace LANNOLOR.TriangleMesh.Data
                 }
             }
 
-            // Every arc is a constraint; the union nodes crossing or overlapping arcs.
-            List<MeshArc> allArcs = new List<MeshArc>(arcs ?? new List<MeshArc>());
-            foreach (MeshArc arc in polygons.SelectMany(p => p.ArcList))
-            {
-                if (!allArcs.Contains(arc))
-                {
-                    allArcs.Add(arc);
-                }
-            }
+            // Every arc (given or in a polygon) is a constraint; their union splits them where they
+            // cross or overlap.
+            HashSet<MeshArc> allArcs = new HashSet<MeshArc>();
             List<Geometry> lines = new List<Geometry>();
-            foreach (MeshArc arc in allArcs)
+            foreach (MeshArc arc in (arcs ?? new List<MeshArc>()).Concat(polygons.SelectMany(p => p.ArcList)))
             {
+                if (arc == null || !allArcs.Add(arc))
+                {
+                    continue;
+                }
                 List<Coordinate> coords = ArcCoordinates(arc);
                 if (coords.Count > 1)
                 {
@@ -125,24 +122,33 @@ namespace LANNOLOR.TriangleMesh.Data
             }
             Geometry arcLines = factory.BuildGeometry(lines).Union();
 
-            // Spacing from the maximum area, widened while the points exceed the maximum node count.
+            // Spacing from the maximum area, widened while the nodes exceed the maximum node count.
             double spacing = s_maxArea > 0 ? Math.Sqrt(s_maxArea) : 0;
             bool coarsened = false;
-            Geometry constraints;
-            List<Coordinate> sites;
+            List<Coordinate[]> triangles;
             while (true)
             {
-                constraints = spacing > 0 ? Densifier.Densify(arcLines, spacing) : arcLines;
-                sites = new List<Coordinate>(constraints.Coordinates);
+                Geometry constraints = spacing > 0 ? Densifier.Densify(arcLines, spacing) : arcLines;
+                List<Coordinate> sites = new List<Coordinate>(constraints.Coordinates);
                 sites.AddRange(givenPoints);
                 if (spacing > 0)
                 {
                     sites.AddRange(GridPoints(factory, outerLocator, extent, constraints, spacing));
                 }
                 int count = new HashSet<Coordinate>(sites).Count;
+                if (count < 3)
+                {
+                    return false;
+                }
                 if (s_maxNodes <= 0 || count <= s_maxNodes || spacing == 0)
                 {
-                    break;
+                    // The constraints may still gain split points: count the nodes used.
+                    triangles = TriangulateInside(factory, sites, constraints, tolerance, outerLocator);
+                    count = NodeCount(triangles);
+                    if (s_maxNodes <= 0 || count <= s_maxNodes || spacing == 0)
+                    {
+                        break;
+                    }
                 }
                 coarsened = true;
                 spacing *= Math.Max(1.05, Math.Sqrt((double)count / s_maxNodes));
@@ -151,37 +157,13 @@ namespace LANNOLOR.TriangleMesh.Data
                     spacing = 0;
                 }
             }
-            if (new HashSet<Coordinate>(sites).Count < 3)
-            {
-                return false;
-            }
-
-            List<Coordinate[]> triangles;
-            for (int round = 0; ; round++)
-            {
-                triangles = TriangulateInside(factory, sites, constraints, tolerance, outerLocator);
-                if (s_maxArea <= 0 || coarsened || round == RefinementRounds)
-                {
-                    break;
-                }
-                List<Coordinate[]> large = triangles.Where(t => Area(t) > s_maxArea).OrderByDescending(Area).ToList();
-                int room = large.Count;
-                if (s_maxNodes > 0)
-                {
-                    room = Math.Min(room, s_maxNodes - triangles.SelectMany(t => t).Distinct().Count());
-                }
-                if (room <= 0)
-                {
-                    break;
-                }
-                foreach (Coordinate[] t in large.Take(room))
-                {
-                    sites.Add(new Coordinate((t[0].X + t[1].X + t[2].X) / 3, (t[0].Y + t[1].Y + t[2].Y) / 3));
-                }
-            }
             if (triangles.Count == 0)
             {
                 return false;
+            }
+            if (s_maxArea > 0 && !coarsened)
+            {
+                SplitLargeTriangles(triangles, s_maxNodes > 0 ? s_maxNodes - NodeCount(triangles) : int.MaxValue);
             }
 
             // Nodes in order of first use; ID 1 on the outer boundary, 0 elsewhere.
@@ -287,6 +269,32 @@ namespace LANNOLOR.TriangleMesh.Data
                 }
             }
             return coords;
+        }
+
+        /// <summary>
+        /// Splits triangles larger than the maximum area at their centroid, adding at most room
+        /// nodes. The splits stay inside the triangles, so no edge and no constraint changes.
+        /// </summary>
+        private static void SplitLargeTriangles(List<Coordinate[]> triangles, int room)
+        {
+            for (int i = 0; i < triangles.Count && room > 0; i++)
+            {
+                Coordinate[] t = triangles[i];
+                if (Area(t) > s_maxArea)
+                {
+                    Coordinate centroid = new Coordinate((t[0].X + t[1].X + t[2].X) / 3, (t[0].Y + t[1].Y + t[2].Y) / 3);
+                    triangles[i] = new[] { t[0], t[1], centroid };
+                    triangles.Add(new[] { t[1], t[2], centroid });
+                    triangles.Add(new[] { t[2], t[0], centroid });
+                    room--;
+                    i--;
+                }
+            }
+        }
+
+        private static int NodeCount(List<Coordinate[]> triangles)
+        {
+            return new HashSet<Coordinate>(triangles.SelectMany(t => t)).Count;
         }
 
         private static double Area(Coordinate[] t)
