@@ -94,7 +94,7 @@ namespace LANNOLOR.FloodMapping.Engine.Tests
         /// A mesh of 10 by 10 square elements over the map, element c + 10 r at column c and row r,
         /// with the node z given and per step one value per element.
         /// </summary>
-        private static DfsContent QuadMesh(Func<double, double> z, int eumItem, int steps, Func<int, int, float> value, double timeStep = 3600)
+        internal static DfsContent QuadMesh(Func<double, double> z, int eumItem, int steps, Func<int, int, float> value, double timeStep = 3600)
         {
             DfsContent mesh = new DfsContent
             {
