@@ -277,7 +277,7 @@ namespace LANNOLOR.FloodMapping.Engine
 
         /// <summary>
         /// Returns a copy of the bank line nearest to the first usable profile of the branch, moved
-        /// halfway toward that profile's point; later profiles are only tried when an earlier one
+        /// 0.5 m toward that profile's point; later profiles are only tried when an earlier one
         /// crosses no bank line.
         /// </summary>
         private MultilineShape GetXSBankLine(List<XSProfile> lstProfile, List<MultilineShape> lstMultiLine, bool isLeft)
@@ -332,9 +332,8 @@ namespace LANNOLOR.FloodMapping.Engine
                             var x = new LineShape(new[] { new Vertex(theCrossPoint.X, theCrossPoint.Y), new Vertex(v1.X, v1.Y) });
                             var ps = x.GetPointOnALine(StartingPoint.FirstPoint, 0.5, GeographyUnit.Meter, DistanceUnit.Meter);
                             theLine = line.CloneDeep() as MultilineShape;
-                            // The copy is shifted by half the gap between crossing and profile
-                            // point; e.g. a crossing 40 m out moves the whole line 20 m inward, so
-                            // it lies between river and bank.
+                            // The copy is shifted 0.5 m from the crossing toward the profile
+                            // point, so it lies just inside the bank.
                             theLine.TranslateByOffset(ps.X - theCrossPoint.X, ps.Y - theCrossPoint.Y, GeographyUnit.Meter, DistanceUnit.Meter);
                             // Two bank lines at the exact same distance keep the one found first.
                             if (theBanklineDic.Keys.Contains(minLen) == false)

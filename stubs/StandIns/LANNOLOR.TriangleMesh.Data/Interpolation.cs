@@ -43,10 +43,6 @@ namespace LANNOLOR.TriangleMesh.Data
         internal bool Truncate { get; private set; }
         internal double TruncateMin { get; private set; }
         internal double TruncateMax { get; private set; }
-        internal bool CopyValue { get; private set; }
-        internal int CopyValueDistance { get; private set; }
-        internal bool NaturalNeighbor { get; private set; }
-        internal int NaturalNeighborPoints { get; private set; }
 
         /// <summary>
         /// With truncate on, interpolated values are clamped to [min, max].
@@ -58,16 +54,18 @@ namespace LANNOLOR.TriangleMesh.Data
             TruncateMax = max;
         }
 
+        /// <summary>
+        /// Accepted; the stand-in's linear interpolation copies no values.
+        /// </summary>
         public void SetCopyValue(bool copyValue, int distance)
         {
-            CopyValue = copyValue;
-            CopyValueDistance = distance;
         }
 
+        /// <summary>
+        /// Accepted; the stand-in does no natural neighbour interpolation.
+        /// </summary>
         public void SetNaturalNeighborOptions(bool naturalNeighbor, int points)
         {
-            NaturalNeighbor = naturalNeighbor;
-            NaturalNeighborPoints = points;
         }
     }
 
