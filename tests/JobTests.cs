@@ -172,19 +172,11 @@ namespace LANNOLOR.FloodMapping.Engine.Tests
                 run.Run(3, sections: TwoD("twod.dfs2"));
 
                 DfsContent result = DfsContent.Load(run["result.dfsu"]);
-                Assert.True(result.ElementTable.Length > 100);
-                for (int e = 0; e < result.ElementTable.Length; e++)
-                {
-                    double x = result.ElementTable[e].Average(n => result.X[n - 1]);
-                    if (x < 15)
-                    {
-                        Assert.Equal(21f, result.GetValues(1, 1)[e]);
-                    }
-                    else if (x > 40 && x < 60)
-                    {
-                        Assert.Equal(11f, result.GetValues(1, 2)[e], 3);
-                    }
-                }
+                int[] west = Enumerable.Range(0, result.ElementTable.Length).Where(e => result.ElementTable[e].Average(n => result.X[n - 1]) < 15).ToArray();
+                int[] river = Enumerable.Range(0, result.ElementTable.Length).Where(e => System.Math.Abs(result.ElementTable[e].Average(n => result.X[n - 1]) - 50) < 10).ToArray();
+                Assert.True(west.Length > 10 && river.Length > 10);
+                Assert.All(west, e => Assert.Equal(21f, result.GetValues(1, 1)[e]));
+                Assert.All(river, e => Assert.Equal(11f, result.GetValues(1, 2)[e], 3));
             }
         }
 
