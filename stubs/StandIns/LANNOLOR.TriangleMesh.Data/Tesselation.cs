@@ -1,6 +1,6 @@
 // Stand-in for the absent mesh library's mesh generator (LANNOLOR.TriangleMesh.Data.Tesselation):
 // a plain triangulation over NetTopologySuite's conforming Delaunay triangulation, not a rebuilt
-// quality mesh generator. The minimum angle is kept but not used.
+// quality mesh generator.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -32,14 +32,12 @@ namespace LANNOLOR.TriangleMesh.Data
         private static double s_maxArea;
         private static int s_maxNodes;
 
-        internal static float MinAngle { get; private set; }
-
         /// <summary>
         /// Sets the settings of the next meshes; a maxArea or maxNodes of 0 or less means no limit.
+        /// The minimum angle is not used.
         /// </summary>
         public static void SetParameters(float minAngle, double maxArea, int maxNodes)
         {
-            MinAngle = minAngle;
             s_maxArea = maxArea;
             s_maxNodes = maxNodes;
         }
