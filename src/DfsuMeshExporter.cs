@@ -199,12 +199,12 @@ namespace LANNOLOR.FloodMapping.Engine
                     WriteDfsuTimeStep(dFile, zValues, i, time, -1);
                 }
             }
-            else if(dFile.TimeStepInSeconds < DfsuInstance.TimeStepInSeconds) //0.02s Vs. 2s
+            else if(dFile.TimeStepInSeconds <= DfsuInstance.TimeStepInSeconds) //0.02s Vs. 2s, or equal steps
             {
                 for (int i = 0; i < dictZValues.Count; i++)
                 {
                     List<float> zValues = dictZValues[i];
-                    // Each finer result step takes the input step at or just before its time, or
+                    // Each finer (or equally long) result step takes the input step at or just before its time, or
                     // -1 if it is past the last input step.
                     int inputStep = GetTimeStep(inputTimeSteps, startTime, i, dFile.TimeStepInSeconds);
                     WriteDfsuTimeStep(dFile, zValues, i, time, inputStep);

@@ -132,9 +132,9 @@ namespace LANNOLOR.FloodMapping.Engine
             // Times are ovelapped
             else
             {
-                // 1D result time step is less than 2D result time step
+                // 1D result time step is less than or equal to 2D result time step
                 // Common situation: 1D is every 2 minutes and 2D is every hour
-                if (dFile.TimeStepInSeconds < dfsu2DTimeStep)
+                if (dFile.TimeStepInSeconds <= dfsu2DTimeStep)
                 {
                     for (int i = 0; i < dictZValues.Count; i++)
                     {

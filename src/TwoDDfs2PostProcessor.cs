@@ -118,8 +118,8 @@ namespace LANNOLOR.FloodMapping.Engine
                     WriteDfsuTimeStep(dFile, zValues, i, time, lstDeleteValues);
                 }
             }
-            //dfsu has smaller timestep than dfs2, use the preceding dfs2 timestep
-            else if (dFile.TimeStepInSeconds < this.TimeStepInSeconds)
+            //dfsu has smaller or equal timestep than dfs2, use the preceding dfs2 timestep
+            else if (dFile.TimeStepInSeconds <= this.TimeStepInSeconds)
             {
                 for (int i = 0; i < dictZValues.Count; i++)
                 {
@@ -227,10 +227,10 @@ namespace LANNOLOR.FloodMapping.Engine
             foreach (var item in input)
             {
                 var originPoint = RasterData.MapToPixel(item.Value);
-                // Gives the row-major index of the dfs2 cell holding each output cell centre. It
-                // can be negative or past the end for points outside the grid, and the bounds
-                // check in WriteDfsuTimeStep catches those.
-                MappingIndex.Add(item.Key, originPoint.FloorX + RasterData.nx * originPoint.FloorY);
+                // Gives the row-major index of the dfs2 cell holding each output cell centre, or -1
+                // for a point outside the grid, which WriteDfsuTimeStep leaves unfilled.
+                var inGrid = originPoint.FloorX >= 0 && originPoint.FloorX < RasterData.nx && originPoint.FloorY >= 0 && originPoint.FloorY < RasterData.ny;
+                MappingIndex.Add(item.Key, inGrid ? originPoint.FloorX + RasterData.nx * originPoint.FloorY : -1);
             }
         }
 

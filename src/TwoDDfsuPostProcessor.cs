@@ -184,9 +184,9 @@ namespace LANNOLOR.FloodMapping.Engine
                 }
                 return;
             }
-            // The output is finer than the 2D file: each output step reads the 2D step at or just
+            // The output is finer than the 2D file, or its steps are as long: each output step reads the 2D step at or just
             // before its time.
-            if (dFile.TimeStepInSeconds < TimeStepInSeconds)
+            if (dFile.TimeStepInSeconds <= TimeStepInSeconds)
             {
                 for (var i = 0; i < dictZValues.Count; i++)
                 {

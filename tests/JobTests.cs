@@ -220,6 +220,23 @@ namespace LANNOLOR.FloodMapping.Engine.Tests
         }
 
         [Fact]
+        public void BuildingsAreHolesInAGeneratedMesh()
+        {
+            using (Scenario run = new Scenario())
+            {
+                run.WriteRiver(9f, 10f, 11f);
+                run.WriteShapes("buildings.shp", true, new double[] { 42, 42, 58, 42, 58, 58, 42, 58, 42, 42 });
+                run.Run(3, sections: Scenario.Section("Buildings", "buildings.shp", "Include = true"));
+
+                DfsContent result = DfsContent.Load(run["result.dfsu"]);
+                double[][] centres = result.ElementTable.Select(e => new[] { e.Average(n => result.X[n - 1]), e.Average(n => result.Y[n - 1]) }).ToArray();
+                Assert.DoesNotContain(centres, c => c[0] > 42 && c[0] < 58 && c[1] > 42 && c[1] < 58);
+                // The building's ring stays as element edges.
+                Assert.Contains(result.ElementTable, e => e.Any(n => result.X[n - 1] == 58 && result.Y[n - 1] == 58));
+            }
+        }
+
+        [Fact]
         public void DikesAddBankPointsWithLevelsBetweenTheSections()
         {
             using (Scenario run = new Scenario())
@@ -270,16 +287,19 @@ namespace LANNOLOR.FloodMapping.Engine.Tests
                 float[][] depth = run.Result();
                 Dfs2File grid = DfsFileFactory.Dfs2FileOpen(run["result.dfs2"]);
                 IDfsAxisEqD2 axis = (IDfsAxisEqD2)grid.SpatialAxis;
-                // The tool takes the mesh's 11 node columns as 10 cells of 100 / 9 m.
+                // The tool takes the mesh's 11 node columns as 10 cells of 100 / 9 m, centred from
+                // x = 0 to x = 100.
                 Assert.Equal(10, axis.XCount);
                 Assert.Equal(100 / 9.0, axis.Dx, 3);
                 Assert.Equal(3, grid.FileInfo.TimeAxis.NumberOfTimeSteps);
                 float[] cells = (float[])grid.ReadItemTimeStep(1, 2).Data;
-                // Cells (3, 3) and (5, 5) have their centres at (38.9, 38.9) and (61.1, 61.1), in the
-                // mesh's elements 33 and 66.
+                // Cells (3, 3), (5, 5) and (9, 9) have their centres at (33.3, 33.3), (55.6, 55.6)
+                // and (100, 100), in the mesh's elements 33, 55 and 99.
                 Assert.Equal(depth[2][33], cells[33]);
-                Assert.Equal(depth[2][0], cells[0]);
-                Assert.Equal(depth[2][66], cells[5 + 5 * 10]);
+                Assert.Equal(depth[2][55], cells[55]);
+                Assert.Equal(depth[2][99], cells[99]);
+                Assert.Equal(depth[2][95], cells[95]);
+                Assert.NotEqual(Scenario.Delete, cells[95]);
             }
         }
 

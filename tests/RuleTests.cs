@@ -29,6 +29,7 @@ namespace LANNOLOR.FloodMapping.Engine.Tests
             { 3600, 24, 3, 3600, new[] { D, D, D } },
             { 1800, 0, 2, 3600, new[] { 100f, 100, 101 } },
             { 3600, 0, 5, 1800, new[] { 100f, 101, 102, 103, 104 } },
+            { 3600, 0, 5, 3600, new[] { 100f, 101, 102 } },
         };
 
         [Theory]
@@ -85,9 +86,25 @@ namespace LANNOLOR.FloodMapping.Engine.Tests
             return content;
         }
 
-        private static void PostProcess(ITwoDPostProcessor processor, DfsuFile file, Dictionary<int, List<float>> values, double step)
+        [Fact]
+        public void TwoDDfs2PostProcessorLeavesPointsPastTheGridsEdgeBlank()
         {
-            processor.BuildMappingIndex(Enumerable.Range(0, 100).ToDictionary(e => e, e => new Point(5 + 10 * (e % 10), 5 + 10 * (e / 10))));
+            using (Scenario run = new Scenario())
+            {
+                Scenario.Grid(10, 10, (int)eumItem.eumIWaterDepth, 3, (c, r, s) => 100f + s).Save(run["twod.dfs2"]);
+                ITwoDPostProcessor processor = new TwoDPostProcessor(run["twod.dfs2"], 1).CreateProcessor();
+                DfsContent result = Synced(run, 3600, 100, (file, values) => PostProcess(processor, file, values, 3600, 105));
+                Assert.Equal(D, result.GetValues(1, 0)[0]);
+                Assert.Equal(100f, result.GetValues(1, 0)[1]);
+            }
+        }
+
+        /// <summary>
+        /// Maps element e to the centre of cell (e % 10, e / 10), element 0 to (x0, 5), and syncs.
+        /// </summary>
+        private static void PostProcess(ITwoDPostProcessor processor, DfsuFile file, Dictionary<int, List<float>> values, double step, double x0 = 5)
+        {
+            processor.BuildMappingIndex(Enumerable.Range(0, 100).ToDictionary(e => e, e => new Point(e == 0 ? x0 : 5 + 10 * (e % 10), 5 + 10 * (e / 10))));
             processor.SyncFilesTimeSteps(file, values, step, new List<int>());
         }
 
@@ -96,6 +113,14 @@ namespace LANNOLOR.FloodMapping.Engine.Tests
         /// element 0 per written step.
         /// </summary>
         private static void AssertSynced(Scenario run, double step, int valueCount, float[] expected, Action<DfsuFile, Dictionary<int, List<float>>> sync)
+        {
+            DfsContent result = Synced(run, step, valueCount, sync);
+            Assert.Equal(expected, Enumerable.Range(0, result.NumberOfTimeSteps).Select(s => result.GetValues(1, s)[0]));
+            Assert.Equal(expected.Length == 5 ? 1800 : step, result.TimeStepInSeconds);
+            Assert.Equal(expected[0] == D, run.Messages.Any(m => m.Contains("don't overlap")));
+        }
+
+        private static DfsContent Synced(Scenario run, double step, int valueCount, Action<DfsuFile, Dictionary<int, List<float>>> sync)
         {
             DfsContent mesh = JobTests.QuadMesh(x => 0, (int)eumItem.eumIWaterLevel, 0, null);
             DfsuBuilder builder = DfsuBuilder.Create(DfsuFileType.Dfsu2D);
@@ -107,11 +132,7 @@ namespace LANNOLOR.FloodMapping.Engine.Tests
             file.DeleteValueFloat = D;
             sync(file, Enumerable.Range(0, 3).ToDictionary(s => s, s => Enumerable.Repeat(D, valueCount).ToList()));
             file.Close();
-
-            DfsContent result = DfsContent.Load(run["out.dfsu"]);
-            Assert.Equal(expected, Enumerable.Range(0, result.NumberOfTimeSteps).Select(s => result.GetValues(1, s)[0]));
-            Assert.Equal(expected.Length == 5 ? 1800 : step, result.TimeStepInSeconds);
-            Assert.Equal(expected[0] == D, run.Messages.Any(m => m.Contains("don't overlap")));
+            return DfsContent.Load(run["out.dfsu"]);
         }
 
         /// <summary>
@@ -149,6 +170,35 @@ namespace LANNOLOR.FloodMapping.Engine.Tests
             Vertex[] line = profile.DirectionLine.Vertices.ToArray();
             Assert.Equal(new[] { leftX, 50, rightX }, line.Select(v => Math.Round(v.X, 6)));
             Assert.Equal(new[] { leftY, 50, rightY }, line.Select(v => Math.Round(v.Y, 6)));
+        }
+
+        /// <summary>
+        /// A dike left out of the river banks is a break line: along x = 65 it crosses the scatter
+        /// points' triangles between x = 60 and 70, so column 6 holds nothing while the river's
+        /// other columns keep the depths they have without the dike.
+        /// </summary>
+        [Fact]
+        public void ADikeOutsideTheBanksInterpolatesNothingAcrossIt()
+        {
+            float[][] depth = new float[2][];
+            for (int dike = 0; dike < 2; dike++)
+            {
+                using (Scenario run = new Scenario())
+                {
+                    run.WriteRiver(Enumerable.Range(0, 3).Select(s => Enumerable.Range(0, 5).Select(i => 9f + i + s).ToArray()).ToArray());
+                    Scenario.Grid(10, 10, (int)DfsBathyItems.ItemInfo, 1, (c, r, s) => 8f).Save(run["bathy.dfs2"]);
+                    run.WriteShapes("dikes.shp", false, new double[] { 65, -10, 65, 110 });
+                    run.Run(2, sections: Scenario.Section("Bathymetry", "bathy.dfs2", "Bathy_Item = 1") + (dike == 1 ? Scenario.Section("Dikes", "dikes.shp", "Include = false") : ""));
+                    depth[dike] = run.Result()[2];
+                }
+            }
+            for (int row = 0; row < 10; row++)
+            {
+                Assert.NotEqual(D, depth[0][6 + row * 10]);
+                Assert.Equal(D, depth[1][6 + row * 10]);
+                Assert.Equal(depth[0][3 + row * 10], depth[1][3 + row * 10]);
+                Assert.Equal(depth[0][4 + row * 10], depth[1][4 + row * 10]);
+            }
         }
 
         [Fact]

@@ -91,13 +91,15 @@ namespace LANNOLOR.FloodMapping.Engine.Tests
 
         /// <summary>
         /// A grid over the map (0,0)-(100,100) of nx by ny cells, its item's value per cell and
-        /// step.
+        /// step; its origin is the first cell's centre.
         /// </summary>
         public static DfsContent Grid(int nx, int ny, int eumItem, int steps, Func<int, int, int, float> value, double timeStep = 3600)
         {
             DfsContent grid = new DfsContent
             {
                 Projection = "NON-UTM",
+                Longitude = 50.0 / nx,
+                Latitude = 50.0 / ny,
                 StartTime = Start,
                 TimeStepInSeconds = timeStep,
                 Items = { new DfsItemContent { Name = "item", EumItem = eumItem } },

@@ -96,6 +96,8 @@ namespace DataManagerFM
 
         /// <summary>
         /// For each cell, in the order x + y * J, the 0-based element containing its centre, or -1.
+        /// The setup's longitude and latitude are the first cell's centre, so cell (j, k) is
+        /// centred at it plus (j DX, k DY), half a cell on from the corner (x0, y0).
         /// </summary>
         private static int[] FindCellElements(DfsContent mesh, double x0, double y0, SetupFile setup)
         {

@@ -1,6 +1,7 @@
 // Stand-in for the absent catchment delineation library's dfs2 reader (LANNOLOR.MHydro
 // .CatchmentDelineation.GUI.Dfs2FileRasterElevationFactory): opens a stand-in dfs2 file (DfsContent)
 // as an ElevationRaster placed in its projection's map coordinates.
+using System;
 using System.Linq;
 using LANNOLOR.Generic.MikeZero.DFS;
 using LANNOLOR.MHydro.CatchmentDelineation.Data;
@@ -42,10 +43,10 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.GUI
         }
 
         /// <summary>
-        /// The grid's lower-left corner (lon, lat) in the projection's map coordinates, and the
-        /// grid's rotation from true north less the convergence there. A string that is not a
-        /// projected-coordinate WKT leaves the coordinates as they are. The cell sizes are not
-        /// needed, as the corner is given itself.
+        /// The lower-left corner, in the projection's map coordinates, of the grid whose first cell
+        /// is centred at (lon, lat): half a cell (dx / 2, dy / 2) along the grid's axes below and
+        /// left of it; and the grid's rotation from true north less the convergence there. A
+        /// string that is not a projected-coordinate WKT leaves the coordinates as they are.
         /// </summary>
         public static void GetLowerLeftCorner(double dx, double dy, string wkt, double lon, double lat, double rotation,
             out double x, out double y, out double rotationOnMap)
@@ -53,6 +54,9 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.GUI
             var projection = new MapProjection(wkt, true);
             projection.Geo2Proj(lon, lat, out x, out y);
             rotationOnMap = rotation - projection.GetConvergence(lon, lat);
+            double angle = rotationOnMap * Math.PI / 180;
+            x -= dx / 2 * Math.Cos(angle) + dy / 2 * Math.Sin(angle);
+            y -= dy / 2 * Math.Cos(angle) - dx / 2 * Math.Sin(angle);
         }
     }
 }

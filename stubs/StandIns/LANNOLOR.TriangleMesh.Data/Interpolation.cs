@@ -1,6 +1,7 @@
 // Stand-in for the absent mesh library's scatter interpolation (LANNOLOR.TriangleMesh.Data): the
-// interpolation options, an input file of the stand-in's own (JSON) naming the scatter files, and
-// linear interpolation over a Delaunay triangulation of the scatter points (NetTopologySuite).
+// interpolation options, an input file of the stand-in's own (JSON) naming the scatter files and
+// holding the break lines, and linear interpolation over a Delaunay triangulation of the scatter
+// points (NetTopologySuite) that uses no triangle a break line crosses.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -8,6 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using NetTopologySuite.Geometries;
+using NetTopologySuite.Geometries.Prepared;
 using NetTopologySuite.Index.Strtree;
 using NetTopologySuite.Triangulate;
 
@@ -77,13 +79,15 @@ namespace LANNOLOR.TriangleMesh.Data
         private const double Epsilon = 1e-9;
 
         /// <summary>
-        /// Writes the interpolation to run: the scatter files of meshData and the options.
+        /// Writes the interpolation to run: the scatter files and break lines of meshData and the
+        /// options.
         /// </summary>
         public static void WriteInputFile(string file, MeshEditData meshData, InterpolationOptionDef options)
         {
             InterpolationInput input = new InterpolationInput
             {
                 ScatterFiles = meshData.ScatterDataFileList.Select(f => f.Path).ToList(),
+                BreakLines = meshData.BreakerLineList.Select(l => l.verticies.Select(p => new[] { p.x, p.y }).ToList()).ToList(),
                 Method = options.Method.ToString(),
                 Extrapolate = options.Extrapolate,
                 Truncate = options.Truncate,
@@ -96,7 +100,8 @@ namespace LANNOLOR.TriangleMesh.Data
         /// <summary>
         /// Runs the interpolation of an input file onto the mesh's nodes and sets mesh.ZValues, one
         /// per node: linear over a Delaunay triangulation of the scatter points (the first of points
-        /// sharing x and y is kept), the Extrapolate value outside their convex hull.
+        /// sharing x and y is kept), the Extrapolate value outside their convex hull and where only
+        /// triangles whose inside a break line crosses cover the node.
         /// </summary>
         public static void InterpolateMesh(string file, MeshTriangles mesh)
         {
@@ -110,6 +115,7 @@ namespace LANNOLOR.TriangleMesh.Data
                     ReadScatterFile(path, scatter);
                 }
                 List<double[]> triangles = ScatterTriangles(scatter);
+                RemoveCrossedTriangles(triangles, input.BreakLines);
                 STRtree<int> index = new STRtree<int>();
                 for (int i = 0; i < triangles.Count; i++)
                 {
@@ -212,6 +218,27 @@ namespace LANNOLOR.TriangleMesh.Data
         }
 
         /// <summary>
+        /// Removes the triangles whose inside a break line (a polyline through its points) crosses.
+        /// </summary>
+        private static void RemoveCrossedTriangles(List<double[]> triangles, List<List<double[]>> breakLines)
+        {
+            GeometryFactory factory = new GeometryFactory();
+            LineString[] lines = breakLines.Where(l => l.Count > 1)
+                .Select(l => factory.CreateLineString(l.Select(p => new Coordinate(p[0], p[1])).ToArray())).ToArray();
+            if (lines.Length == 0)
+            {
+                return;
+            }
+            MultiLineString all = factory.CreateMultiLineString(lines);
+            IPreparedGeometry prepared = PreparedGeometryFactory.Prepare(all);
+            triangles.RemoveAll(t =>
+            {
+                Polygon triangle = factory.CreatePolygon(new[] { new Coordinate(t[0], t[1]), new Coordinate(t[3], t[4]), new Coordinate(t[6], t[7]), new Coordinate(t[0], t[1]) });
+                return prepared.Intersects(triangle) && triangle.Relate(all, "T********");
+            });
+        }
+
+        /// <summary>
         /// The linear value at (x, y) if it lies in the triangle (or on its edges).
         /// </summary>
         private static bool TryInterpolate(double[] t, double x, double y, out double value)
@@ -235,6 +262,7 @@ namespace LANNOLOR.TriangleMesh.Data
         private class InterpolationInput
         {
             public List<string> ScatterFiles { get; set; } = new List<string>();
+            public List<List<double[]>> BreakLines { get; set; } = new List<List<double[]>>();
             public string Method { get; set; }
             public double Extrapolate { get; set; }
             public bool Truncate { get; set; }

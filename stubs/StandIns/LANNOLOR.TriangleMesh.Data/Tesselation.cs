@@ -21,7 +21,8 @@ namespace LANNOLOR.TriangleMesh.Data
     /// With a maximum area, the arcs are split into pieces no longer than s = sqrt(maxArea) and a
     /// regular grid of spacing s fills the inside, leaving out grid points nearer than 0.6 s to an
     /// arc; the few triangles still larger than maxArea (next to arcs) are split at their
-    /// centroid. With a maximum node count the spacing is widened until the nodes fit (no area
+    /// centroid. A polygon marked ProtectMesh is a hole: no element is kept inside it, and its
+    /// ring stays as element edges. With a maximum node count the spacing is widened until the nodes fit (no area
     /// splits then), down to the arcs' own points. With no maximum area, the arcs' points alone
     /// are triangulated.
     /// </remarks>
@@ -71,11 +72,7 @@ namespace LANNOLOR.TriangleMesh.Data
             }
 
             GeometryFactory factory = new GeometryFactory();
-            List<Coordinate> outerCoords = ArcCoordinates(polygons[0].ArcList[0]);
-            if (outerCoords.Count > 0 && !outerCoords[0].Equals2D(outerCoords[outerCoords.Count - 1]))
-            {
-                outerCoords.Add(outerCoords[0].Copy());
-            }
+            List<Coordinate> outerCoords = RingCoordinates(polygons[0].ArcList[0]);
             if (outerCoords.Count < 4)
             {
                 return false;
@@ -86,6 +83,9 @@ namespace LANNOLOR.TriangleMesh.Data
                 return false;
             }
             IndexedPointInAreaLocator outerLocator = new IndexedPointInAreaLocator(outer);
+            List<Geometry> holes = polygons.Where(p => p.ProtectMesh).SelectMany(p => p.ArcList).Select(RingCoordinates)
+                .Where(c => c.Count >= 4).Select(c => (Geometry)factory.CreatePolygon(c.ToArray())).ToList();
+            IndexedPointInAreaLocator holeLocator = holes.Count > 0 ? new IndexedPointInAreaLocator(factory.BuildGeometry(holes).Union()) : null;
             Envelope extent = outer.EnvelopeInternal;
             double tolerance = Math.Sqrt(extent.Width * extent.Width + extent.Height * extent.Height) * 1e-9;
 
@@ -141,7 +141,7 @@ namespace LANNOLOR.TriangleMesh.Data
                 if (s_maxNodes <= 0 || count <= s_maxNodes || spacing == 0)
                 {
                     // The constraints may still gain split points: count the nodes used.
-                    triangles = TriangulateInside(factory, sites, constraints, tolerance, outerLocator);
+                    triangles = TriangulateInside(factory, sites, constraints, tolerance, outerLocator, holeLocator);
                     count = NodeCount(triangles);
                     if (s_maxNodes <= 0 || count <= s_maxNodes || spacing == 0)
                     {
@@ -192,11 +192,11 @@ namespace LANNOLOR.TriangleMesh.Data
         }
 
         /// <summary>
-        /// The conforming Delaunay triangles whose centroid is inside the outer polygon, each as
-        /// three counter-clockwise corners.
+        /// The conforming Delaunay triangles whose centroid is inside the outer polygon and outside
+        /// the holes (if any), each as three counter-clockwise corners.
         /// </summary>
         private static List<Coordinate[]> TriangulateInside(GeometryFactory factory, List<Coordinate> sites,
-            Geometry constraints, double tolerance, IPointOnGeometryLocator outerLocator)
+            Geometry constraints, double tolerance, IPointOnGeometryLocator outerLocator, IPointOnGeometryLocator holeLocator)
         {
             ConformingDelaunayTriangulationBuilder builder = new ConformingDelaunayTriangulationBuilder();
             builder.SetSites(factory.CreateMultiPointFromCoords(sites.ToArray()));
@@ -210,7 +210,8 @@ namespace LANNOLOR.TriangleMesh.Data
                 Coordinate[] ring = ((Polygon)result.GetGeometryN(i)).ExteriorRing.Coordinates;
                 Coordinate[] t = { ring[0], ring[1], ring[2] };
                 Coordinate centroid = new Coordinate((t[0].X + t[1].X + t[2].X) / 3, (t[0].Y + t[1].Y + t[2].Y) / 3);
-                if (Area(t) > 0 && outerLocator.Locate(centroid) == Location.Interior)
+                if (Area(t) > 0 && outerLocator.Locate(centroid) == Location.Interior
+                    && (holeLocator == null || holeLocator.Locate(centroid) == Location.Exterior))
                 {
                     if (Orientation.Index(t[0], t[1], t[2]) == OrientationIndex.Clockwise)
                     {
@@ -265,6 +266,19 @@ namespace LANNOLOR.TriangleMesh.Data
                 {
                     coords.Add(c);
                 }
+            }
+            return coords;
+        }
+
+        /// <summary>
+        /// The arc's coordinates as a closed ring.
+        /// </summary>
+        private static List<Coordinate> RingCoordinates(MeshArc arc)
+        {
+            List<Coordinate> coords = ArcCoordinates(arc);
+            if (coords.Count > 0 && !coords[0].Equals2D(coords[coords.Count - 1]))
+            {
+                coords.Add(coords[0].Copy());
             }
             return coords;
         }
