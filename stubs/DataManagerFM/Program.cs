@@ -97,7 +97,10 @@ namespace DataManagerFM
         /// <summary>
         /// For each cell, in the order x + y * J, the 0-based element containing its centre, or -1.
         /// The setup's longitude and latitude are the first cell's centre, so cell (j, k) is
-        /// centred at it plus (j DX, k DY), half a cell on from the corner (x0, y0).
+        /// centred at it plus (j DX, k DY), half a cell on from the corner (x0, y0). The spacings are
+        /// single-precision, so the centres of the last column and row, meant to lie on the mesh's
+        /// edge, may miss it by their rounding: a centre that no element covers takes the first
+        /// element within a millionth of the grid's extent.
         /// </summary>
         private static int[] FindCellElements(DfsContent mesh, double x0, double y0, SetupFile setup)
         {
@@ -112,14 +115,22 @@ namespace DataManagerFM
                 elements.Add(polygon);
                 tree.Insert(polygon.EnvelopeInternal, e);
             }
+            double tolerance = 1e-6 * (setup.J * setup.DX + setup.K * setup.DY);
             int[] cellElements = new int[setup.J * setup.K];
             for (int k = 0; k < setup.K; k++)
             {
                 for (int j = 0; j < setup.J; j++)
                 {
                     Point centre = factory.CreatePoint(new Coordinate(x0 + (j + 0.5) * setup.DX, y0 + (k + 0.5) * setup.DY));
-                    IList<int> candidates = tree.Query(centre.EnvelopeInternal);
-                    cellElements[j + k * setup.J] = candidates.Where(e => elements[e].Covers(centre)).DefaultIfEmpty(-1).Min();
+                    Envelope near = centre.EnvelopeInternal.Copy();
+                    near.ExpandBy(tolerance);
+                    IList<int> candidates = tree.Query(near);
+                    int element = candidates.Where(e => elements[e].Covers(centre)).DefaultIfEmpty(-1).Min();
+                    if (element < 0)
+                    {
+                        element = candidates.Where(e => elements[e].IsWithinDistance(centre, tolerance)).DefaultIfEmpty(-1).Min();
+                    }
+                    cellElements[j + k * setup.J] = element;
                 }
             }
             return cellElements;
