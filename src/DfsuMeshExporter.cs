@@ -204,8 +204,8 @@ namespace LANNOLOR.FloodMapping.Engine
                 for (int i = 0; i < dictZValues.Count; i++)
                 {
                     List<float> zValues = dictZValues[i];
-                    // Each finer (or equally long) result step takes the input step at or just before its time, or
-                    // -1 if it is past the last input step.
+                    // Each finer (or equally long) result step takes the input step at or just
+                    // before its time, or -1 if it is past the last input step.
                     int inputStep = GetTimeStep(inputTimeSteps, startTime, i, dFile.TimeStepInSeconds);
                     WriteDfsuTimeStep(dFile, zValues, i, time, inputStep);
                 }

@@ -184,8 +184,8 @@ namespace LANNOLOR.FloodMapping.Engine
                 }
                 return;
             }
-            // The output is finer than the 2D file, or its steps are as long: each output step reads the 2D step at or just
-            // before its time.
+            // The output is finer than the 2D file, or its steps are as long: each output step
+            // reads the 2D step at or just before its time.
             if (dFile.TimeStepInSeconds <= TimeStepInSeconds)
             {
                 for (var i = 0; i < dictZValues.Count; i++)
