@@ -22,9 +22,9 @@ namespace LANNOLOR.TriangleMesh.Data
     /// regular grid of spacing s fills the inside, leaving out grid points nearer than 0.6 s to an
     /// arc; the few triangles still larger than maxArea (next to arcs) are split at their
     /// centroid. A polygon marked ProtectMesh is a hole: no element is kept inside it, and its
-    /// ring stays as element edges. With a maximum node count the spacing is widened until the nodes fit (no area
-    /// splits then), down to the arcs' own points. With no maximum area, the arcs' points alone
-    /// are triangulated.
+    /// ring stays as element edges. With a maximum node count the spacing is widened until the
+    /// nodes fit (no area splits then), down to the arcs' own points. With no maximum area, the
+    /// arcs' points alone are triangulated.
     /// </remarks>
     public static class Tesselation
     {
