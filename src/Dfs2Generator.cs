@@ -62,17 +62,19 @@ namespace LANNOLOR.FloodMapping.Engine
             this.Save(pfsFile);
             string app = string.Empty;
             app = "DataManagerFM.exe";
-            Process process = new Process();
-            process.StartInfo.CreateNoWindow = true;
-            process.StartInfo.UseShellExecute = false;
-            // Started by bare name, so the tool must be found in the working directory or on the
-            // search path.
-            process.StartInfo.FileName = app;
-            process.StartInfo.Arguments = "\"" + pfsFile + "\"";
-            process.Start();
-            // Blocks until the tool exits so the grid is complete before the caller reads it; the
-            // exit code is not checked.
-            process.WaitForExit();
+            using (Process process = new Process())
+            {
+                process.StartInfo.CreateNoWindow = true;
+                process.StartInfo.UseShellExecute = false;
+                // Started by bare name, so the tool must be found in the working directory or on
+                // the search path.
+                process.StartInfo.FileName = app;
+                process.StartInfo.Arguments = "\"" + pfsFile + "\"";
+                process.Start();
+                // Blocks until the tool exits so the grid is complete before the caller reads it;
+                // the exit code is not checked.
+                process.WaitForExit();
+            }
         }
     }
 }

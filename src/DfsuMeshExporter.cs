@@ -167,6 +167,15 @@ namespace LANNOLOR.FloodMapping.Engine
                     SingletonLogger.Instance.Info("Warning: Need a water depth item from the 2D input dfsu file.");
                 }
             }
+            // Without an input file every step is written from the result values alone.
+            if (DfsuInstance == null)
+            {
+                for (int i = 0; i < dictZValues.Count; i++)
+                {
+                    WriteDfsuTimeStep(dFile, dictZValues[i], i, time, -1);
+                }
+                return;
+            }
             //check if all the changed quantities have the same number of time steps and same time steps
             int numSteps = dictZValues.Count;
             // This assumes result steps are equally spaced and the keys run from 0 to Count-1. For
@@ -177,9 +186,9 @@ namespace LANNOLOR.FloodMapping.Engine
             DateTime[] inputTimeSteps = DfsuUtil.GetDateTimes(DfsuInstance);
             DateTime inputStartTime = inputTimeSteps[0];
             DateTime inputEndTime = inputTimeSteps[inputTimeSteps.Count() - 1];
-            // If the count and the start time are the same, step i in the result is step i in the
-            // input.
-            if (numSteps == numInputSteps && startTime == inputStartTime) //same length(time length & time step), just rewrite the value
+            // If the count, the start time and the step length are the same, step i in the result
+            // is step i in the input.
+            if (numSteps == numInputSteps && startTime == inputStartTime && dFile.TimeStepInSeconds == DfsuInstance.TimeStepInSeconds) //same length(time length & time step), just rewrite the value
             {
                 for (int i = 0; i < dictZValues.Count; i++)
                 {
@@ -285,6 +294,7 @@ namespace LANNOLOR.FloodMapping.Engine
                 }
                 int[] indicesOfNodes = dFile.ElementTable[i];
                 float z = 0;
+                int validNodes = 0;
                 bool deleteElement = true;
                 foreach (int ind in indicesOfNodes)
                 {
@@ -292,13 +302,14 @@ namespace LANNOLOR.FloodMapping.Engine
                     // values.
                     float testValue = lstZValues[ind - 1];
                     deleteElement = deleteElement && (testValue == DeleteValueFloat);
-                    // Deleted nodes add 0 to the sum but are still counted in the divisor. For
-                    // example, nodes 2, 4 and deleted give 6/3 = 2.
+                    // Deleted nodes are left out of the mean. For example, nodes 2, 4 and deleted
+                    // give 6/2 = 3.
                     z += (testValue == DeleteValueFloat ? 0 : testValue);
+                    validNodes += (testValue == DeleteValueFloat ? 0 : 1);
                 }
                 //apply this only if z is not a "deletevalue"
                 if (!deleteElement)
-                    lstZ.Add(z / indicesOfNodes.Length);
+                    lstZ.Add(z / validNodes);
                 else
                 {
                     // When every node of an element is deleted, the value falls back to the input

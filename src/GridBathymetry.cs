@@ -53,7 +53,7 @@ namespace LANNOLOR.FloodMapping.Engine
         public GridBathymetry(string fileName, int itemNo)
         {
             // If the file is missing, no exception is raised and BathyData stays null, so a later
-            // call to GetZValue will fail.
+            // call to GetZValue reports that the grid could not be read.
             Dfs2FileName = fileName;
             BathyValues = new Dictionary<KeyValuePair<double, double>, float>();
             if (!String.IsNullOrEmpty(Dfs2FileName) && File.Exists(Dfs2FileName))
@@ -74,9 +74,11 @@ namespace LANNOLOR.FloodMapping.Engine
                 if (DynBathyItem != null)
                 {
                     bool status;
-                    // The status from the grid info read is ignored. When it fails, the fallback
-                    // values from GetDfs2Info are used instead.
-                    BathyData = GetBathyElevationRaster(out status);
+                    // When the grid info can't be read, the raster built from the fallback values
+                    // of GetDfs2Info is not kept, and BathyData stays null.
+                    ElevationRaster raster = GetBathyElevationRaster(out status);
+                    if (status)
+                        BathyData = raster;
                 }
                 else
                     throw new Exception("Need to select a Bathymetry item from the grid file for Bathymetry.");
@@ -133,6 +135,8 @@ namespace LANNOLOR.FloodMapping.Engine
             KeyValuePair<double, double> pair = new KeyValuePair<double, double>(x, y);
             if (BathyValues.ContainsKey(pair))
                 return BathyValues[pair];
+            if (BathyData == null)
+                throw new Exception("Cannot read the bathymetry grid file: " + Dfs2FileName);
             float fValue = BathyData.GetZValue(x, y);
             BathyValues.Add(pair, fValue);
             return fValue;

@@ -164,17 +164,22 @@ namespace LANNOLOR.FloodMapping.Engine
             builder2.SetTimeInfo(scatterGenerator.StartTime, scatterGenerator.TimeStepInSeconds);
             builder2.AddDynamicItem("water_depth", new eumQuantity(eumItem.eumIWaterDepth, scatterGenerator.WLQuantity.EumQuantity.Unit));
             var dFile = builder2.CreateFile(fileName);
-            // This must be set before any time step is written, because every blanked cell below
-            // is compared against and filled with it.
-            dFile.DeleteValueFloat = this.DeleteValueFloat;
+            try
+            {
+                // This must be set before any time step is written, because every blanked cell
+                // below is compared against and filled with it.
+                dFile.DeleteValueFloat = this.DeleteValueFloat;
 
-            // Depths are computed per raster cell, not per mesh node, before the time steps are
-            // aligned and written.
-            var updatedZValues = UpdateZValuesFromPostProcess2(dictZValues, dFile);
+                // Depths are computed per raster cell, not per mesh node, before the time steps
+                // are aligned and written.
+                var updatedZValues = UpdateZValuesFromPostProcess2(dictZValues, dFile);
 
-            SyncInputTimeStep(dFile, updatedZValues, scatterGenerator.TimeStepInSeconds);
-
-            dFile.Close();
+                SyncInputTimeStep(dFile, updatedZValues, scatterGenerator.TimeStepInSeconds);
+            }
+            finally
+            {
+                dFile.Close();
+            }
         }
 
         /// <summary>
@@ -266,15 +271,16 @@ namespace LANNOLOR.FloodMapping.Engine
 
                         bool isDeletedValue = true;
                         float val = 0;
-                        // The surface value is the mean of the element's nodes. Deleted nodes add
-                        // 0 but still count in the divisor, so nodes at 2.0, 4.0 and deleted give
-                        // 6/3 = 2.0, not 3.0.
+                        int validNodes = 0;
+                        // The surface value is the mean of the element's valid nodes, so nodes at
+                        // 2.0, 4.0 and deleted give 6/2 = 3.0.
                         for (int i = 0; i < iNodes; ++i)
                         {
                             var node = (MeshNode)mesh.Elements[iElementIndex].GetRawData()[i];
                             float value = values[node.Index];
                             isDeletedValue = isDeletedValue && value == this.DeleteValueFloat;
                             val += value == this.DeleteValueFloat ? 0 : value;
+                            validNodes += value == this.DeleteValueFloat ? 0 : 1;
                         }
                         if (isDeletedValue)
                         {
@@ -282,7 +288,7 @@ namespace LANNOLOR.FloodMapping.Engine
                         }
                         else
                         {
-                            val /= iNodes;
+                            val /= validNodes;
                         }
 
                         var zValues = dictIndices[index];

@@ -329,14 +329,18 @@ namespace LANNOLOR.FloodMapping.Engine
                 Builder.AddDynamicItem("water_level", scatterGenerator.WLQuantity.EumQuantity);
 
             DfsuFile dFile = Builder.CreateFile(fileName);
+            try
+            {
+                dFile.DeleteValueFloat = DeleteValueFloat;
 
-            dFile.DeleteValueFloat = DeleteValueFloat;
+                UpdateZValuesFromPostProcess(ref dictZValues, dFile);
 
-            UpdateZValuesFromPostProcess(ref dictZValues, dFile);
-
-            SyncInputTimeStep(dFile, dictZValues, scatterGenerator.TimeStepInSeconds);
-
-            dFile.Close();
+                SyncInputTimeStep(dFile, dictZValues, scatterGenerator.TimeStepInSeconds);
+            }
+            finally
+            {
+                dFile.Close();
+            }
         }
 
         public virtual void SyncInputTimeStep(DfsuFile dFile, Dictionary<int, List<float>> dictZValues, double time)
@@ -354,22 +358,25 @@ namespace LANNOLOR.FloodMapping.Engine
         {
             List<float> wValues = new List<float>();
             float elementZValue = 0;
+            int validNodes = 0;
             bool isElementWaterLevelDeletValue = true;
 
             foreach (int[] nodes in dFile.ElementTable)
             {
                 elementZValue = 0;
+                validNodes = 0;
                 isElementWaterLevelDeletValue = true;
                 foreach (int n in nodes)
                 {
                     float waterLevel = lstZValues[n - 1];
                     isElementWaterLevelDeletValue = isElementWaterLevelDeletValue && waterLevel == DeleteValueFloat;
                     elementZValue += waterLevel == DeleteValueFloat ? 0 : waterLevel;
+                    validNodes += waterLevel == DeleteValueFloat ? 0 : 1;
                 }
 
                 if (!isElementWaterLevelDeletValue)
                 {
-                    wValues.Add(elementZValue / nodes.Length);
+                    wValues.Add(elementZValue / validNodes);
                 }
                 else
                 {
@@ -429,7 +436,7 @@ namespace LANNOLOR.FloodMapping.Engine
                         {
                             wlValues[elementIndex] = DeleteValueFloat;
                         }
-                        else if (wlValues[elementIndex] != DeleteValueFloat)
+                        else if (wlValues[elementIndex] != DeleteValueFloat && BathyHandler != null)
                         {
                             wlValues[elementIndex] = wlValues[elementIndex] - wlBath;
                             wlValues[elementIndex] = wlValues[elementIndex] < 0 ? 0 : wlValues[elementIndex];
@@ -635,18 +642,24 @@ namespace LANNOLOR.FloodMapping.Engine
             ShapeFileFeatureLayer sfLayer = new ShapeFileFeatureLayer(shapeFile);
             sfLayer.RequireIndex = false;
             sfLayer.Open();
-            var sfType = sfLayer.GetShapeFileType();
-            var fSource = sfLayer.FeatureSource;
-            foreach (var feature in fSource.GetAllFeatures(ReturningColumnsType.AllColumns))
+            try
             {
-                WellKnownType shapeType = feature.GetWellKnownType();
-                if (shapeType == WellKnownType.Multipolygon)
+                var sfType = sfLayer.GetShapeFileType();
+                var fSource = sfLayer.FeatureSource;
+                foreach (var feature in fSource.GetAllFeatures(ReturningColumnsType.AllColumns))
                 {
-                    MultipolygonShape multipolygonShape = feature.GetShape() as MultipolygonShape;
-                    lstPolygonShape.Add(multipolygonShape);
+                    WellKnownType shapeType = feature.GetWellKnownType();
+                    if (shapeType == WellKnownType.Multipolygon)
+                    {
+                        MultipolygonShape multipolygonShape = feature.GetShape() as MultipolygonShape;
+                        lstPolygonShape.Add(multipolygonShape);
+                    }
                 }
             }
-            sfLayer.Close();
+            finally
+            {
+                sfLayer.Close();
+            }
 
             return lstPolygonShape;
         }

@@ -117,8 +117,8 @@ namespace LANNOLOR.FloodMapping.Engine
         }
 
         /// <summary>
-        /// Returns the plain mean of the element's node z values, not an interpolation at (x, y).
-        /// Returns null when no element contains the point.
+        /// Returns the plain mean of the element's node z values, empty slots left out, not an
+        /// interpolation at (x, y). Returns null when no element contains the point.
         /// </summary>
         public float? GetZValueFromSearchTree(double x, double y, MeshTriangles mt, QuadTreeNode st)
         {
@@ -128,7 +128,7 @@ namespace LANNOLOR.FloodMapping.Engine
             {
                 var element2 = mt.Elements[id].GetRawData();
 
-                zvalue = element2.Average(n => n.z);
+                zvalue = element2.Where(n => n != null).Average(n => n.z);
             }
             return zvalue;
         }

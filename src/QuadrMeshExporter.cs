@@ -96,6 +96,15 @@ namespace LANNOLOR.FloodMapping.Engine
                     SingletonLogger.Instance.Info("Warning: Need a water depth item from the 2D input dfsu file.");
                 }
             }
+            // Without a grid file every step is written from the dfsu values alone.
+            if (Dfs2Instance == null)
+            {
+                for (int i = 0; i < dictZValues.Count; i++)
+                {
+                    WriteDfsuTimeStep(dFile, dictZValues[i], i, time);
+                }
+                return;
+            }
             int dfsu1DTimeStepNum = dictZValues.Count;
             // Assumes dictZValues has keys 0..Count-1 at a fixed dfsu step. For example, 10 steps
             // of 120 s end 1080 s after the start.
@@ -107,10 +116,10 @@ namespace LANNOLOR.FloodMapping.Engine
             DateTime dfsu2DStartTime = dfsu2DTimes[0];
             DateTime dfsu2DEndTime = dfsu2DTimes[dfsu2DTimes.Count() - 1];
             // Two files have the time steps and same start time - nomally it's true for final coupling results
-            if ((dfsu1DTimeStepNum == dfsu2DTimeStepNum) && (dfsu1DStartTime == dfsu2DStartTime))
+            if ((dfsu1DTimeStepNum == dfsu2DTimeStepNum) && (dfsu1DStartTime == dfsu2DStartTime) && (dFile.TimeStepInSeconds == dfsu2DTimeStep))
             {
-                // Equal step counts and start times are treated as a one-to-one match, so step i
-                // reads grid step i without checking that the step lengths agree.
+                // Equal step counts, start times and step lengths are a one-to-one match, so step
+                // i reads grid step i.
                 for (int i = 0; i < dictZValues.Count; i++)
                 {
                     var lstZValues = dictZValues[i];
@@ -214,19 +223,21 @@ namespace LANNOLOR.FloodMapping.Engine
                 {
                     int[] elementTable = dFile.ElementTable[i];
                     float totalZValue = 0;
+                    int validNodes = 0;
                     // Despite the name, this stays true only if every node is deleted. With any
-                    // valid node, the average divides by all nodes, so deleted nodes count as 0.
-                    // For example, node values 2, 4, deleted and deleted give 1.5.
+                    // valid node, the average is taken over the valid nodes alone. For example,
+                    // node values 2, 4, deleted and deleted give 3.
                     bool anyDeletedValue = true;
                     foreach (var id in elementTable)
                     {
                         var value = lstZValues[id - 1];
                         anyDeletedValue = anyDeletedValue && value == this.DeleteValueFloat;
                         totalZValue += (value == this.DeleteValueFloat) ? 0 : value;
+                        validNodes += (value == this.DeleteValueFloat) ? 0 : 1;
                     }
                     if (!anyDeletedValue)
                     {
-                        writeLstZValues.Add(totalZValue / elementTable.Length);
+                        writeLstZValues.Add(totalZValue / validNodes);
                     }
                     else
                     {

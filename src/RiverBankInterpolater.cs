@@ -46,9 +46,8 @@ namespace LANNOLOR.FloodMapping.Engine
                             // Interpolate more points
                             double InterpolatedPointNum = M_dis / InterpolateInterval;
                             // The count is truncated. For example, a 250 m segment with a 100 m
-                            // interval gives points at 100 m and 200 m, and levels rise by 1/2 and
-                            // then 2/2 of the difference. The second point therefore takes the
-                            // next anchor's level 50 m before reaching it.
+                            // interval gives points at 100 m and 200 m, and levels rise by their
+                            // share of the distance, 100/250 and then 200/250 of the difference.
                             int intN = (int)InterpolatedPointNum;
                             for (int j = 1; j <= intN; j++)
                             {
@@ -62,7 +61,7 @@ namespace LANNOLOR.FloodMapping.Engine
                                 {
                                     var waterLevelAtTimeStep = sourceWaterLevelDictionary.ElementAt(k);
                                     var wlIncreasement = AnchorPoints[i + 1].WaterLevelDictionary[waterLevelAtTimeStep.Key] - AnchorPoints[i].WaterLevelDictionary[waterLevelAtTimeStep.Key];
-                                    sourceWaterLevelDictionary[waterLevelAtTimeStep.Key] = sourceWaterLevelDictionary[waterLevelAtTimeStep.Key] + j * (wlIncreasement / intN);
+                                    sourceWaterLevelDictionary[waterLevelAtTimeStep.Key] = sourceWaterLevelDictionary[waterLevelAtTimeStep.Key] + (float)(InterpolateInterval * j / M_dis) * wlIncreasement;
                                 }
                                 var anchorPoint = new AnchorPoint();
                                 anchorPoint.Point = p1;

@@ -112,9 +112,9 @@ namespace LANNOLOR.FloodMapping.Engine
                 maxlength = Math.Sqrt(Math.Pow(OuterArc.Height, 2) + Math.Pow(OuterArc.Width, 2));
             }
 
-            // An unset or degenerate outer arc leaves every profile and the bank interpolation
-            // untouched.
-            if (maxlength <= FLOAT_THRESHOLD)
+            // An unset or degenerate outer arc, or a result file that gave no water level
+            // profiles, leaves every profile and the bank interpolation untouched.
+            if (maxlength <= FLOAT_THRESHOLD || this.BranchXSProfile == null)
             {
                 return;
             }
@@ -416,20 +416,25 @@ namespace LANNOLOR.FloodMapping.Engine
             ShapeFileFeatureLayer shpFtLayer = new ShapeFileFeatureLayer(shapeFile);
             shpFtLayer.RequireIndex = false;
             shpFtLayer.Open();
-            shpFtLayer.GetShapeFileType();
-            var ftSource = shpFtLayer.FeatureSource;
-            foreach (Feature ft in ftSource.GetAllFeatures(ReturningColumnsType.AllColumns))
+            try
             {
-                var theType = ft.GetWellKnownType();
-                // Only multiline features are kept; other geometry types in the file are ignored.
-                if (theType == WellKnownType.Multiline)
+                shpFtLayer.GetShapeFileType();
+                var ftSource = shpFtLayer.FeatureSource;
+                foreach (Feature ft in ftSource.GetAllFeatures(ReturningColumnsType.AllColumns))
                 {
-                    var shape = ft.GetShape() as MultilineShape;
-                    l.Add(shape);
+                    var theType = ft.GetWellKnownType();
+                    // Only multiline features are kept; other geometry types in the file are ignored.
+                    if (theType == WellKnownType.Multiline)
+                    {
+                        var shape = ft.GetShape() as MultilineShape;
+                        l.Add(shape);
+                    }
                 }
             }
-
-            shpFtLayer.Close();
+            finally
+            {
+                shpFtLayer.Close();
+            }
             return l;
         }
 

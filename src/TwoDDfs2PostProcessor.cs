@@ -96,10 +96,10 @@ namespace LANNOLOR.FloodMapping.Engine
             var dfsuStartTime = dFile.StartDateTime;
 
             //dfsu is same as dfs2
-            if (dfsuFileZItems == this.NumberOfTimeSteps && dfsuStartTime == this.StartTime)
+            if (dfsuFileZItems == this.NumberOfTimeSteps && dfsuStartTime == this.StartTime && dFile.TimeStepInSeconds == this.TimeStepInSeconds)
             {
-                // The steps match one to one only when the counts and start times agree. The step
-                // lengths are not compared.
+                // The steps match one to one only when the counts, start times and step lengths
+                // agree.
                 for (int i = 0; i < dictZValues.Count; i++)
                 {
                     var zValues = dictZValues[i];
@@ -195,9 +195,9 @@ namespace LANNOLOR.FloodMapping.Engine
                 }
 
                 float val = dFile.DeleteValueFloat;
-                // Throws when MappingIndex is null, which happens when no raster was read, or when
-                // the cell is missing from it.
-                var dictIndex = this.MappingIndex[i];
+                // With no raster read there is no mapping, and the cell stays blank. A cell missing
+                // from the mapping still throws.
+                var dictIndex = this.MappingIndex != null ? this.MappingIndex[i] : -1;
                 
                 if (itemData != null && itemData.Data != null && dictIndex < itemData.Data.Length && dictIndex > -1)
                 {

@@ -162,8 +162,8 @@ namespace LANNOLOR.FloodMapping.Engine
             var endTime = dFile.StartDateTime.AddSeconds(dFile.TimeStepInSeconds * (dictZValues.Count - 1));
             var startTime = dFile.StartDateTime;
 
-            // Same step count and same start: output step i reads 2D step i directly.
-            if (num == NumberOfTimeSteps && startTime == StartTime)
+            // Same step count, start and step length: output step i reads 2D step i directly.
+            if (num == NumberOfTimeSteps && startTime == StartTime && dFile.TimeStepInSeconds == TimeStepInSeconds)
             {
                 for (var i = 0; i < dictZValues.Count; i++)
                 {

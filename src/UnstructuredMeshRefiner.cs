@@ -174,12 +174,18 @@ namespace LANNOLOR.FloodMapping.Engine
                 dfsuBuilder.AddDynamicItem("water_depth", new eumQuantity(eumItem.eumIWaterDepth, scatterGenerator.WLQuantity.EumQuantity.Unit));
             }
             var dFile = dfsuBuilder.CreateFile(fileName);
-            // The delete value must be set before values are computed and written, since both
-            // compare against it.
-            dFile.DeleteValueFloat = DeleteValueFloat;
-            var finalZList = UpdateZValuesFromPostProcess2(dictZValues, dFile);
-            SyncInputTimeStep(dFile, finalZList, scatterGenerator.TimeStepInSeconds);
-            dFile.Close();
+            try
+            {
+                // The delete value must be set before values are computed and written, since both
+                // compare against it.
+                dFile.DeleteValueFloat = DeleteValueFloat;
+                var finalZList = UpdateZValuesFromPostProcess2(dictZValues, dFile);
+                SyncInputTimeStep(dFile, finalZList, scatterGenerator.TimeStepInSeconds);
+            }
+            finally
+            {
+                dFile.Close();
+            }
         }
 
         public Dictionary<int, List<float>> UpdateZValuesFromPostProcess2(Dictionary<int, List<float>> dictZValues, DfsuFile dFile)
@@ -192,7 +198,7 @@ namespace LANNOLOR.FloodMapping.Engine
                 {
                     node.z = BathyHandler.GetZValue(node.x, node.y);
                 }
-                foreach (Point p in CenterPointsIndex.Values)
+                foreach (Point p in CenterPointsWithValues.Keys.ToList())
                 {
                     CenterPointsWithValues[p] = BathyHandler.GetZValue(p.X, p.Y);
                 }
@@ -255,15 +261,17 @@ namespace LANNOLOR.FloodMapping.Engine
                     }
                     int valueCount = quad.Elements[firstEle].VerticesCount;
                     float value = 0f;
+                    int validCount = 0;
                     bool anyDelVal = true;
                     for (int i = 0; i < valueCount; i++)
                     {
                         var node = (MeshNode)quad.Elements[firstEle].GetRawData()[i];
                         float zValue = lstzValue[node.Index];
-                        // anyDelVal stays true only if every node is deleted; deleted nodes count
-                        // as 0 but still divide, e.g. nodes 2, deleted, 4 give (2+0+4)/3 = 2.
+                        // anyDelVal stays true only if every node is deleted; deleted nodes are
+                        // left out of the mean, e.g. nodes 2, deleted, 4 give (2+4)/2 = 3.
                         anyDelVal = anyDelVal && zValue == DeleteValueFloat;
                         value += zValue == DeleteValueFloat ? 0 : zValue;
+                        validCount += zValue == DeleteValueFloat ? 0 : 1;
                     }
                     if(anyDelVal)
                     {
@@ -271,7 +279,7 @@ namespace LANNOLOR.FloodMapping.Engine
                     }
                     else
                     {
-                        value = value / valueCount;
+                        value = value / validCount;
                     }
                     var lstOfFloats = floodedAreaValues[p];
                     if (lstOfFloats != null && lstOfFloats.Count > 0)

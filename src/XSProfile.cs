@@ -274,15 +274,17 @@ namespace LANNOLOR.FloodMapping.Engine
             List<XYZLine> scatterData = new List<XYZLine>();
             if (CSProfile != null && CSProfile.Points.Count > 1)
             {
-                // If there is no lowest point in the cross section, the first point of the defined cross section will be used.
-                // otherwise, the exact lowest point will be taken as the direction line.
-
-                int lowestIndex = CSProfile.LowestPoint >= 0 ? CSProfile.LowestPoint : 0;
+                // Distances are measured from the direction line's centre: the exact lowest point
+                // when both banks and the lowest point are known, otherwise WidthLeft on from the
+                // left bank (or the first point of the defined cross section).
+                bool fromLowest = CSProfile.LeftLeveeBank >= 0 && CSProfile.RightLeveeBank >= 0 && CSProfile.LowestPoint >= 0;
+                int lowestIndex = fromLowest ? CSProfile.LowestPoint : (CSProfile.LeftLeveeBank >= 0 ? CSProfile.LeftLeveeBank : 0);
                 double lowestXValue = CSProfile.Points[lowestIndex].X;
+                double centreOffset = fromLowest ? 0 : WidthLeft;
 
                 for (int i = 0; i < CSProfile.Points.Count; i++)
                 {
-                    double dist = lowestXValue - CSProfile.Points[i].X;
+                    double dist = centreOffset + (lowestXValue - CSProfile.Points[i].X);
                     // Points outside the direction line widths are dropped.
                     if (dist > WidthLeft || dist < WidthRight)
                     {

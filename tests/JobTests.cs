@@ -37,6 +37,9 @@ namespace LANNOLOR.FloodMapping.Engine.Tests
                     Assert.Equal(0.2f, depth[0][4 + row * 10], 3);
                     Assert.Equal(1.2f, depth[1][4 + row * 10], 3);
                     Assert.Equal(2.0f, depth[2][5 + row * 10], 3);
+                    // Column 2 lies in elements with nodes on both sides of the hull's edge, whose
+                    // level is the mean of their nodes inside it.
+                    Assert.Equal(0.6f, depth[0][2 + row * 10], 3);
                     // Column 0 lies outside the scatter points' hull.
                     Assert.Equal(Scenario.Delete, depth[2][row * 10]);
                 }
@@ -85,6 +88,7 @@ namespace LANNOLOR.FloodMapping.Engine.Tests
                 {
                     Assert.Equal(0.1f, depth[0][4 + row * 10], 3);
                     Assert.Equal(2.1f, depth[2][4 + row * 10], 3);
+                    Assert.Equal(0.5f, depth[0][2 + row * 10], 3);
                     Assert.Equal(Scenario.Delete, depth[1][row * 10]);
                 }
             }
@@ -131,6 +135,7 @@ namespace LANNOLOR.FloodMapping.Engine.Tests
                 for (int row = 0; row < 10; row++)
                 {
                     Assert.Equal(10f, level[1][4 + row * 10], 3);
+                    Assert.Equal(10f, level[1][2 + row * 10], 3);
                     Assert.Equal(21f, level[1][row * 10]);
                     Assert.Equal(22f, level[2][9 + row * 10]);
                 }
@@ -151,6 +156,7 @@ namespace LANNOLOR.FloodMapping.Engine.Tests
                 for (int row = 0; row < 10; row++)
                 {
                     Assert.Equal(9f, level[0][5 + row * 10], 3);
+                    Assert.Equal(9f, level[0][2 + row * 10], 3);
                     Assert.Equal(20f, level[0][row * 10]);
                     Assert.Equal(22f, level[2][9 + row * 10]);
                 }
@@ -224,11 +230,14 @@ namespace LANNOLOR.FloodMapping.Engine.Tests
         {
             using (Scenario run = new Scenario())
             {
-                run.WriteRiver(9f, 10f, 11f);
+                run.WriteRiver(-1f, 10f, 11f);
                 run.WriteShapes("buildings.shp", true, new double[] { 42, 42, 58, 42, 58, 58, 42, 58, 42, 42 });
                 run.Run(3, sections: Scenario.Section("Buildings", "buildings.shp", "Include = true"));
 
                 DfsContent result = DfsContent.Load(run["result.dfsu"]);
+                // With no ground the level stays below zero, also in elements at the hull's edge.
+                Assert.Contains(result.GetValues(1, 0), v => v != Scenario.Delete);
+                Assert.All(result.GetValues(1, 0), v => Assert.True(v == Scenario.Delete || Math.Abs(v + 1) < 1e-3));
                 double[][] centres = result.ElementTable.Select(e => new[] { e.Average(n => result.X[n - 1]), e.Average(n => result.Y[n - 1]) }).ToArray();
                 Assert.DoesNotContain(centres, c => c[0] > 42 && c[0] < 58 && c[1] > 42 && c[1] < 58);
                 // The building's ring stays as element edges.

@@ -30,6 +30,7 @@ namespace LANNOLOR.FloodMapping.Engine.Tests
             { 1800, 0, 2, 3600, new[] { 100f, 100, 101 } },
             { 3600, 0, 5, 1800, new[] { 100f, 101, 102, 103, 104 } },
             { 3600, 0, 5, 3600, new[] { 100f, 101, 102 } },
+            { 3600, 0, 3, 1800, new[] { 100f, 101, 102, D, D } },
         };
 
         [Theory]
@@ -99,6 +100,27 @@ namespace LANNOLOR.FloodMapping.Engine.Tests
             }
         }
 
+        [Fact]
+        public void MissingTwoDFilesLeaveTheValuesAsTheyAre()
+        {
+            using (Scenario run = new Scenario())
+            {
+                DfsuMeshExporter dfsu = new DfsuMeshExporter(run["none.dfsu"], 1);
+                QuadrMeshExporter dfs2 = new QuadrMeshExporter(run["none.dfs2"], 1);
+                ITwoDPostProcessor processor = new TwoDPostProcessor(run["none.dfs2"], 1).CreateProcessor();
+                foreach (DfsContent result in new[]
+                {
+                    Synced(run, 3600, 121, (file, values) => dfsu.SyncInputTimeStep(file, values, 3600)),
+                    Synced(run, 3600, 121, (file, values) => dfs2.SyncInputTimeStep(file, values, 3600)),
+                    Synced(run, 3600, 100, (file, values) => PostProcess(processor, file, values, 3600)),
+                })
+                {
+                    Assert.Equal(3, result.NumberOfTimeSteps);
+                    Assert.All(result.GetValues(1, 2), v => Assert.Equal(D, v));
+                }
+            }
+        }
+
         /// <summary>
         /// Maps element e to the centre of cell (e % 10, e / 10), element 0 to (x0, 5), and syncs.
         /// </summary>
@@ -139,12 +161,12 @@ namespace LANNOLOR.FloodMapping.Engine.Tests
         /// A section 40 m wide with its points at 0, 10, 20, 30 and 40, placed at (50, 50).
         /// </summary>
         [Theory]
-        [InlineData(0, 1, 4, 0, 100, 0, 0, 60, 50, 20, 50, 10, -30)]
-        [InlineData(1, -1, 3, 0, 50, 100, 50, 50, 60, 50, 40, 10, -10)]
-        [InlineData(-1, -1, -1, 0, 100, 0, 0, 70, 50, 30, 50, 20, -20)]
-        [InlineData(-2, 0, 0, 0, 100, 0, 0, 55, 50, 45, 50, double.MaxValue, double.MinValue)]
+        [InlineData(0, 1, 4, 0, 100, 0, 0, 60, 50, 20, 50, 10, -30, 5)]
+        [InlineData(1, -1, 3, 0, 50, 100, 50, 50, 60, 50, 40, 10, -10, 3)]
+        [InlineData(-1, -1, -1, 0, 100, 0, 0, 70, 50, 30, 50, 20, -20, 5)]
+        [InlineData(-2, 0, 0, 0, 100, 0, 0, 55, 50, 45, 50, double.MaxValue, double.MinValue, 0)]
         public void XSProfileDirectionLineAndWidths(int left, int lowest, int right, double previousX, double previousY, double nextX, double nextY,
-            double leftX, double leftY, double rightX, double rightY, double widthLeft, double widthRight)
+            double leftX, double leftY, double rightX, double rightY, double widthLeft, double widthRight, int scatterPoints)
         {
             XSProfile profile = new XSProfile
             {
@@ -170,6 +192,34 @@ namespace LANNOLOR.FloodMapping.Engine.Tests
             Vertex[] line = profile.DirectionLine.Vertices.ToArray();
             Assert.Equal(new[] { leftX, 50, rightX }, line.Select(v => Math.Round(v.X, 6)));
             Assert.Equal(new[] { leftY, 50, rightY }, line.Select(v => Math.Round(v.Y, 6)));
+            // The section's points within the widths, measured from the line's centre, which the
+            // centre point takes.
+            List<XYZLine> scatter = profile.GetScatterData(0);
+            Assert.Equal(scatterPoints, scatter.Count);
+            Assert.All(scatter.Where(p => p.Len == 0), p => Assert.Equal(new[] { 50.0, 50 }, new[] { p.X, p.Y }));
+        }
+
+        [Fact]
+        public void BankLevelsRiseWithTheDistanceAlongTheBank()
+        {
+            using (Scenario run = new Scenario())
+            {
+                run.WriteShapes("bank.shp", false, new double[] { 0, 0, 0, 250 });
+                RiverBankInterpolater bank = new RiverBankInterpolater
+                {
+                    InterpolateInterval = 100,
+                    BankLines = new ScatterDataGenerator(run["none.res1d"], run.Folder, 100).GetShapeFileInfo(run["bank.shp"])[0],
+                    AnchorPoints = new List<AnchorPoint>
+                    {
+                        new AnchorPoint { Point = new PointShape(0, 250), WaterLevelDictionary = new Dictionary<int, float> { { 0, 10f } } },
+                        new AnchorPoint { Point = new PointShape(0, 0), WaterLevelDictionary = new Dictionary<int, float> { { 0, 0f } } },
+                    },
+                };
+                bank.Interpolate();
+
+                Assert.Equal(new[] { 100.0, 200 }, bank.GetScatterData(0).Select(p => p.Y));
+                Assert.Equal(new[] { 4f, 8f }, bank.GetScatterData(0).Select(p => p.Z));
+            }
         }
 
         /// <summary>
@@ -227,6 +277,46 @@ namespace LANNOLOR.FloodMapping.Engine.Tests
                 generator.UpdateZValuesFromPostProcess(ref levels, builder.CreateFile(run["out.dfsu"]));
 
                 Assert.Equal(new[] { 1f, 4f, 0f, D, D }, levels[0]);
+            }
+        }
+
+        /// <summary>
+        /// A generated mesh (Output_Mesh 3) with no 2D result takes the ground at its nodes and
+        /// element centres from the bathymetry, here the grid column.
+        /// </summary>
+        [Fact]
+        public void GeneratedMeshWithoutATwoDResultTakesTheGround()
+        {
+            using (Scenario run = new Scenario())
+            {
+                JobTests.QuadMesh(x => 0, (int)DfsBathyItems.ItemInfo, 0, null).Save(run["generated.mesh"]);
+                Scenario.Grid(10, 10, (int)DfsBathyItems.ItemInfo, 1, (c, r, s) => c).Save(run["bathy.dfs2"]);
+                UnstructuredMeshRefiner refiner = new UnstructuredMeshRefiner(run["generated.mesh"], new RectangleShape(0, 100, 100, 0), "", 0, new ToolInputPfsFile { OutputMesh = 3 });
+                refiner.SetBathymetryFile(run["bathy.dfs2"], 1);
+                refiner.MeshData.MeshTriangles = refiner.FinerMesh;
+                Synced(run, 3600, 121, (file, values) => refiner.UpdateZValuesFromPostProcess2(values, file));
+
+                Assert.Equal(Enumerable.Range(0, 100).Select(e => (float)(e % 10)), refiner.CenterPointsWithValues.Values);
+            }
+        }
+
+        /// <summary>
+        /// A ground grid that is missing, or whose axes are in degrees and so not in metres, has no
+        /// data, and a query says so.
+        /// </summary>
+        [Fact]
+        public void AGroundGridThatCannotBeReadIsReported()
+        {
+            using (Scenario run = new Scenario())
+            {
+                DfsContent degrees = Scenario.Grid(10, 10, (int)DfsBathyItems.ItemInfo, 1, (c, r, s) => 8f);
+                degrees.Grid.AxisUnit = 2401;
+                degrees.Save(run["degrees.dfs2"]);
+                foreach (string file in new[] { "degrees.dfs2", "none.dfs2" })
+                {
+                    Exception error = Assert.Throws<Exception>(() => new GridBathymetry(run[file], 1).GetZValue(50, 50));
+                    Assert.Equal("Cannot read the bathymetry grid file: " + run[file], error.Message);
+                }
             }
         }
 
