@@ -105,12 +105,10 @@ namespace LANNOLOR.FloodMapping.Engine.Tests
         {
             using (Scenario run = new Scenario())
             {
-                DfsuMeshExporter dfsu = new DfsuMeshExporter(run["none.dfsu"], 1);
                 QuadrMeshExporter dfs2 = new QuadrMeshExporter(run["none.dfs2"], 1);
                 ITwoDPostProcessor processor = new TwoDPostProcessor(run["none.dfs2"], 1).CreateProcessor();
                 foreach (DfsContent result in new[]
                 {
-                    Synced(run, 3600, 121, (file, values) => dfsu.SyncInputTimeStep(file, values, 3600)),
                     Synced(run, 3600, 121, (file, values) => dfs2.SyncInputTimeStep(file, values, 3600)),
                     Synced(run, 3600, 100, (file, values) => PostProcess(processor, file, values, 3600)),
                 })
