@@ -26,7 +26,7 @@ namespace LANNOLOR.FloodMapping.Engine
                 twoDResultFileName = inputFile.TwoDResultsFile[0].FileName;
                 iSelected = inputFile.TwoDResultsFile[0].Item;
             }
-            if (inputFile.OutputMesh == 1)
+            if (inputFile.OutputMesh == (int)OutputMeshType.UseRelevantDiscretization)
             {
                 if (!string.IsNullOrEmpty(twoDResultFileName) && File.Exists(twoDResultFileName))
                 {

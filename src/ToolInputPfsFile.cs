@@ -77,7 +77,7 @@ namespace LANNOLOR.FloodMapping.Engine
             StoreageAreasFileName = string.Empty;
             UseStorageAreas = false;
             ProjString = string.Empty;
-            OutputMesh = 2;
+            OutputMesh = (int)OutputMeshType.UseBathymetryDiscretization;
             MaxArea = 0;
             MaxNodes = 0;
             MapAreaX1 = 0;
