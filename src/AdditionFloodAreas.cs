@@ -168,13 +168,12 @@ namespace LANNOLOR.FloodMapping.Engine
             List<int> unUsedCSIDs = new List<int>();
             foreach (float cs in csIdList)
             {
-                float tempValue = (float)cs;
-                if (tempValue != this.DeleteValueFloat)
+                if (cs != this.DeleteValueFloat)
                 {
                     int id = 0;
                     // A code converts only if its text form is a whole number, so fractional codes
                     // are skipped; the list check keeps each id once.
-                    if (int.TryParse(tempValue.ToString(), out id) && !unUsedCSIDs.Contains(id))
+                    if (int.TryParse(cs.ToString(), out id) && !unUsedCSIDs.Contains(id))
                     {
                         unUsedCSIDs.Add(id);
                     }

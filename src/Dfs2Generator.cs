@@ -60,15 +60,13 @@ namespace LANNOLOR.FloodMapping.Engine
             // the output.
             string pfsFile = Path.GetFileNameWithoutExtension(dfs2FileName) + "dfs2.pfs";
             this.Save(pfsFile);
-            string app = string.Empty;
-            app = "DataManagerFM.exe";
             using (Process process = new Process())
             {
                 process.StartInfo.CreateNoWindow = true;
                 process.StartInfo.UseShellExecute = false;
                 // Started by bare name, so the tool must be found in the working directory or on
                 // the search path.
-                process.StartInfo.FileName = app;
+                process.StartInfo.FileName = "DataManagerFM.exe";
                 process.StartInfo.Arguments = "\"" + pfsFile + "\"";
                 process.Start();
                 // Blocks until the tool exits so the grid is complete before the caller reads it;

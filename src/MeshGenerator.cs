@@ -644,7 +644,7 @@ namespace LANNOLOR.FloodMapping.Engine
             sfLayer.Open();
             try
             {
-                var sfType = sfLayer.GetShapeFileType();
+                sfLayer.GetShapeFileType();
                 var fSource = sfLayer.FeatureSource;
                 foreach (var feature in fSource.GetAllFeatures(ReturningColumnsType.AllColumns))
                 {
@@ -778,7 +778,7 @@ namespace LANNOLOR.FloodMapping.Engine
 
                 g.DX = maxx == minx ? 1 : (float)(maxx - minx) / (g.J - 1);
                 g.DY = maxy == miny ? 1 : (float)(maxy - miny) / (g.K - 1);
-                g.DZ = maxz == minz ? 1 : (float)(maxz - minz) / (g.L - 1);
+                g.DZ = maxz == minz ? 1 : (maxz - minz) / (g.L - 1);
             }
             else
             {

@@ -93,9 +93,8 @@ namespace LANNOLOR.FloodMapping.Engine
             }
         }
 
-        public static void RunEngine(string input)
+        public static void RunEngine(string fileName)
         {
-            string fileName = input;
             string directoryName = Path.GetDirectoryName(fileName);
 
             SingletonLogger.Instance.Info("Flood Mapping engine started.");

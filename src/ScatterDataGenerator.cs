@@ -290,7 +290,7 @@ namespace LANNOLOR.FloodMapping.Engine
                 }
 
                 // 将每个bankline按照线的长度排序
-                var v1 = new Vertex(pp.X, pp.Y); ;
+                var v1 = new Vertex(pp.X, pp.Y);
                 var theBanklineDic = new Dictionary<double, MultilineShape>();
                 foreach (var line in lstMultiLine)
                 {

@@ -7,7 +7,6 @@ using LANNOLOR.Generic.MikeZero.DFS;
 using LANNOLOR.Generic.MikeZero.DFS.dfsu;
 using LANNOLOR.Solutions.GISManager.Common;
 using LANNOLOR.TriangleMesh.Data;
-using DateTime = System.DateTime;
 
 namespace LANNOLOR.FloodMapping.Engine
 {
@@ -316,7 +315,7 @@ namespace LANNOLOR.FloodMapping.Engine
 
             var item = DfsuInstance.ItemInfo[SelectedItemNumber - 1];
 
-            if ((int)item.Quantity.Item == (int)eumItem.eumIWaterDepth)
+            if (item.Quantity.Item == eumItem.eumIWaterDepth)
             {
                 return SelectedItemNumber;
             }
@@ -340,7 +339,7 @@ namespace LANNOLOR.FloodMapping.Engine
             var item = DfsuInstance.ItemInfo[SelectedItemNumber - 1];
 
 
-            if ((int)item.Quantity.Item == (int)eumItem.eumIWaterLevel || (int)item.Quantity.Item == (int)eumItem.eumISurfaceElevation)
+            if (item.Quantity.Item == eumItem.eumIWaterLevel || item.Quantity.Item == eumItem.eumISurfaceElevation)
             {
                 return SelectedItemNumber;
             }

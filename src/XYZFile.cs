@@ -27,13 +27,11 @@ namespace LANNOLOR.FloodMapping.Engine
                 List<string> lines = new List<string>();
                 foreach (XYZLine t in ListOfLines)
                 {
-                    CultureInfo CI = CultureInfo.InvariantCulture;
                     // Invariant culture keeps a dot as decimal mark; X and Y get 6 decimals and Z
                     // 3.
-                    string strLine = string.Format(CI, "{0:f6} {1:f6} {2:f3}", t.X, t.Y, t.Z);
-                    lines.Add(strLine);
+                    lines.Add(string.Format(CultureInfo.InvariantCulture, "{0:f6} {1:f6} {2:f3}", t.X, t.Y, t.Z));
                 }
-                File.WriteAllLines(this.FilePath, lines.ToArray());
+                File.WriteAllLines(this.FilePath, lines);
             }
         }
 
