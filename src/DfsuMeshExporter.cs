@@ -56,9 +56,9 @@ namespace LANNOLOR.FloodMapping.Engine
         {
             // Writes the mesh under the fixed temporary name inside meshPath, so each call
             // overwrites the last mesh written there.
-            string pureMeshGml = Path.Combine(meshPath, meshTempFile);
-            MeshData.MeshTriangles.ExportToMesh(pureMeshGml, ProjString, 1);
-            return pureMeshGml;
+            string meshFile = Path.Combine(meshPath, meshTempFile);
+            MeshData.MeshTriangles.ExportToMesh(meshFile, ProjString, 1);
+            return meshFile;
         }
         /// <summary>
         /// Generate mesh from dfsu file
@@ -315,15 +315,15 @@ namespace LANNOLOR.FloodMapping.Engine
                     // When every node of an element is deleted, the value falls back to the input
                     // element value at the same index. That value is used only if it parses as a
                     // number and is not the input's delete value.
-                    float ddv = DeleteValueFloat;
+                    float lastValue = DeleteValueFloat;
                     if (itemData != null && itemData.Data != null && i < itemData.Data.Length)
                     {
                         object obj = itemData.Data.GetValue(i);
                         float input = 0;
                         if (float.TryParse(obj.ToString(), out input) && input != DfsuDeleteValueFloat)
-                            ddv = input;
+                            lastValue = input;
                     }
-                    lstZ.Add(ddv);
+                    lstZ.Add(lastValue);
                 }
             }
             // Only item 1 is ever written.

@@ -116,17 +116,17 @@ namespace LANNOLOR.FloodMapping.Engine
         private void GenerateDfsuFileFromGridBathy(string fileName, ScatterDataGenerator scatterGenerator,
             Dictionary<int, List<float>> dictZValues)
         {
-            DfsuBuilder builder2 = DfsuBuilder.Create(DfsuFileType.Dfsu2D);
-            DfsFactory factory2 = new DfsFactory();
-            builder2.SetProjection(factory2.CreateProjection(this.ProjString));
+            DfsuBuilder builder = DfsuBuilder.Create(DfsuFileType.Dfsu2D);
+            DfsFactory factory = new DfsFactory();
+            builder.SetProjection(factory.CreateProjection(this.ProjString));
             var nodes = this.FinerMesh.Nodes;
-            int num2 = nodes.Count;
-            int[] nodeIds = new int[num2];
-            double[] x = new double[num2];
-            double[] y = new double[num2];
-            float[] z = new float[num2];
-            int[] codes = new int[num2];
-            for (int i = 0; i < num2; i++)
+            int numNodes = nodes.Count;
+            int[] nodeIds = new int[numNodes];
+            double[] x = new double[numNodes];
+            double[] y = new double[numNodes];
+            float[] z = new float[numNodes];
+            int[] codes = new int[numNodes];
+            for (int i = 0; i < numNodes; i++)
             {
                 MeshNode node = nodes[i];
                 nodeIds[i] = i + 1;
@@ -139,8 +139,8 @@ namespace LANNOLOR.FloodMapping.Engine
             m_MeshXList = x;
             m_meshYList = y;
             m_meshZList = z;
-            builder2.SetNodes(x, y, z, codes);
-            builder2.SetNodeIds(nodeIds);
+            builder.SetNodes(x, y, z, codes);
+            builder.SetNodeIds(nodeIds);
             var elements = this.FinerMesh.Elements;
             int[][] elementTable = new int[elements.Count][];
             int[] elementIds = new int[elements.Count];
@@ -158,12 +158,12 @@ namespace LANNOLOR.FloodMapping.Engine
                 elementTable[i] = list.ToArray();
                 elementIds[i] = i + 1;
             }
-            builder2.SetElements(elementTable);
-            builder2.SetElementIds(elementIds);
+            builder.SetElements(elementTable);
+            builder.SetElementIds(elementIds);
 
-            builder2.SetTimeInfo(scatterGenerator.StartTime, scatterGenerator.TimeStepInSeconds);
-            builder2.AddDynamicItem("water_depth", new eumQuantity(eumItem.eumIWaterDepth, scatterGenerator.WLQuantity.EumQuantity.Unit));
-            var dFile = builder2.CreateFile(fileName);
+            builder.SetTimeInfo(scatterGenerator.StartTime, scatterGenerator.TimeStepInSeconds);
+            builder.AddDynamicItem("water_depth", new eumQuantity(eumItem.eumIWaterDepth, scatterGenerator.WLQuantity.EumQuantity.Unit));
+            var dFile = builder.CreateFile(fileName);
             try
             {
                 // This must be set before any time step is written, because every blanked cell

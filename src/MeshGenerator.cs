@@ -730,8 +730,8 @@ namespace LANNOLOR.FloodMapping.Engine
 
                     if (input2D != null)
                     {
-                        QuadrMeshExporter meshe = new QuadrMeshExporter(input2D.FileName, input2D.Item);
-                        var axis = meshe.Dfs2Instance.SpatialAxis as IDfsAxisEqD2;
+                        QuadrMeshExporter exporter = new QuadrMeshExporter(input2D.FileName, input2D.Item);
+                        var axis = exporter.Dfs2Instance.SpatialAxis as IDfsAxisEqD2;
                         if (axis != null)
                         {
                             g.J = (int)((maxx - minx) / axis.Dx);

@@ -126,9 +126,9 @@ namespace LANNOLOR.FloodMapping.Engine
             float? zvalue = null;
             if (id > -1)
             {
-                var element2 = mt.Elements[id].GetRawData();
+                var element = mt.Elements[id].GetRawData();
 
-                zvalue = element2.Where(n => n != null).Average(n => n.z);
+                zvalue = element.Where(n => n != null).Average(n => n.z);
             }
             return zvalue;
         }

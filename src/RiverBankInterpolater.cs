@@ -39,12 +39,12 @@ namespace LANNOLOR.FloodMapping.Engine
                     var multilineShapeOnALine = BankLines.GetLineOnALine(AnchorPoints[i].Point, AnchorPoints[i + 1].Point) as MultilineShape;
                     if (multilineShapeOnALine.Lines != null && multilineShapeOnALine.Lines.Count >= 1)
                     {
-                        var M_dis = multilineShapeOnALine.GetLength(ThinkGeo.MapSuite.Core.GeographyUnit.Meter, ThinkGeo.MapSuite.Core.DistanceUnit.Meter);
+                        var segmentLength = multilineShapeOnALine.GetLength(ThinkGeo.MapSuite.Core.GeographyUnit.Meter, ThinkGeo.MapSuite.Core.DistanceUnit.Meter);
                         // Segments no longer than the interval get no extra points.
-                        if (M_dis > InterpolateInterval)
+                        if (segmentLength > InterpolateInterval)
                         {
                             // Interpolate more points
-                            double InterpolatedPointNum = M_dis / InterpolateInterval;
+                            double InterpolatedPointNum = segmentLength / InterpolateInterval;
                             // The count is truncated. For example, a 250 m segment with a 100 m
                             // interval gives points at 100 m and 200 m, and levels rise by their
                             // share of the distance, 100/250 and then 200/250 of the difference.
@@ -61,7 +61,7 @@ namespace LANNOLOR.FloodMapping.Engine
                                 {
                                     var waterLevelAtTimeStep = sourceWaterLevelDictionary.ElementAt(k);
                                     var wlIncreasement = AnchorPoints[i + 1].WaterLevelDictionary[waterLevelAtTimeStep.Key] - AnchorPoints[i].WaterLevelDictionary[waterLevelAtTimeStep.Key];
-                                    sourceWaterLevelDictionary[waterLevelAtTimeStep.Key] = sourceWaterLevelDictionary[waterLevelAtTimeStep.Key] + (float)(InterpolateInterval * j / M_dis) * wlIncreasement;
+                                    sourceWaterLevelDictionary[waterLevelAtTimeStep.Key] = sourceWaterLevelDictionary[waterLevelAtTimeStep.Key] + (float)(InterpolateInterval * j / segmentLength) * wlIncreasement;
                                 }
                                 var anchorPoint = new AnchorPoint();
                                 anchorPoint.Point = p1;
@@ -81,16 +81,16 @@ namespace LANNOLOR.FloodMapping.Engine
         public List<XYZLine> GetScatterData(int timeStep)
         {
             if (this.ListOfInterpolatedPoint == null || ListOfInterpolatedPoint.Count == 0) return null;
-            var array = new List<XYZLine>();
+            var scatterData = new List<XYZLine>();
             foreach (AnchorPoint point in ListOfInterpolatedPoint)
             {
-                var dfsuPeakWaterLevel = new XYZLine();
-                dfsuPeakWaterLevel.X = point.Point.X;
-                dfsuPeakWaterLevel.Y = point.Point.Y;
-                dfsuPeakWaterLevel.Z = point.WaterLevelDictionary[timeStep];
-                array.Add(dfsuPeakWaterLevel);
+                var line = new XYZLine();
+                line.X = point.Point.X;
+                line.Y = point.Point.Y;
+                line.Z = point.WaterLevelDictionary[timeStep];
+                scatterData.Add(line);
             }
-            return array;
+            return scatterData;
         }
         /// <summary>
         /// Orders null first, then by length along the bank from its first point. The same length

@@ -245,13 +245,13 @@ namespace LANNOLOR.FloodMapping.Engine
                             continue;
                         }
 
-                        double length2 = new LineShape() { Vertices = { new Vertex(cpp), new Vertex(pp.X, pp.Y) } }.GetLength(GeographyUnit.Meter, DistanceUnit.Meter);
+                        double distance = new LineShape() { Vertices = { new Vertex(cpp), new Vertex(pp.X, pp.Y) } }.GetLength(GeographyUnit.Meter, DistanceUnit.Meter);
 
                         // Equal distances keep the first crossing found, so the nearest crossing
                         // to the profile point is taken as the anchor.
-                        if (theDic.Keys.Contains(length2) == false)
+                        if (theDic.Keys.Contains(distance) == false)
                         {
-                            theDic.Add(length2, cpp);
+                            theDic.Add(distance, cpp);
                         }
                     }
 
@@ -308,10 +308,10 @@ namespace LANNOLOR.FloodMapping.Engine
                             continue;
                         }
 
-                        double length2 = new LineShape() { Vertices = { new Vertex(pt), v1 } }.GetLength(GeographyUnit.Meter, DistanceUnit.Meter);
-                        if (theDic.Keys.Contains(length2) == false)
+                        double distance = new LineShape() { Vertices = { new Vertex(pt), v1 } }.GetLength(GeographyUnit.Meter, DistanceUnit.Meter);
+                        if (theDic.Keys.Contains(distance) == false)
                         {
-                            theDic.Add(length2, pt);
+                            theDic.Add(distance, pt);
                         }
                     }
 
@@ -329,8 +329,8 @@ namespace LANNOLOR.FloodMapping.Engine
                     {
                         if (theCrossPoint.X != v1.X || theCrossPoint.Y != v1.Y)
                         {
-                            var x = new LineShape(new[] { new Vertex(theCrossPoint.X, theCrossPoint.Y), new Vertex(v1.X, v1.Y) });
-                            var ps = x.GetPointOnALine(StartingPoint.FirstPoint, 0.5, GeographyUnit.Meter, DistanceUnit.Meter);
+                            var lineToProfile = new LineShape(new[] { new Vertex(theCrossPoint.X, theCrossPoint.Y), new Vertex(v1.X, v1.Y) });
+                            var ps = lineToProfile.GetPointOnALine(StartingPoint.FirstPoint, SHIFT_X, GeographyUnit.Meter, DistanceUnit.Meter);
                             theLine = line.CloneDeep() as MultilineShape;
                             // The copy is shifted 0.5 m from the crossing toward the profile
                             // point, so it lies just inside the bank.
@@ -396,8 +396,8 @@ namespace LANNOLOR.FloodMapping.Engine
             var xyz = new XYZFile(xyzFile);
             foreach (var profile in this.ListOfXSProfile)
             {
-                var nori = profile.GetScatterData(timeStep);
-                xyz.ListOfLines.AddRange(nori);
+                var scatterData = profile.GetScatterData(timeStep);
+                xyz.ListOfLines.AddRange(scatterData);
             }
 
             xyz.WriteToFile();
@@ -411,7 +411,7 @@ namespace LANNOLOR.FloodMapping.Engine
         /// <returns>System.Collections.Generic.List{ThinkGeo.MapSuite.Core.MultilineShape}.</returns>
         public List<MultilineShape> GetShapeFileInfo(string shapeFile)
         {
-            var l = new List<MultilineShape>();
+            var lstMultiLine = new List<MultilineShape>();
             // No spatial index is needed because every feature is read in one pass.
             ShapeFileFeatureLayer shpFtLayer = new ShapeFileFeatureLayer(shapeFile);
             shpFtLayer.RequireIndex = false;
@@ -427,7 +427,7 @@ namespace LANNOLOR.FloodMapping.Engine
                     if (theType == WellKnownType.Multiline)
                     {
                         var shape = ft.GetShape() as MultilineShape;
-                        l.Add(shape);
+                        lstMultiLine.Add(shape);
                     }
                 }
             }
@@ -435,7 +435,7 @@ namespace LANNOLOR.FloodMapping.Engine
             {
                 shpFtLayer.Close();
             }
-            return l;
+            return lstMultiLine;
         }
 
         /// <summary>

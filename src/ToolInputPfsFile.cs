@@ -155,26 +155,26 @@ namespace LANNOLOR.FloodMapping.Engine
             StoreageAreasFileName = PfsReadFilename(storageAreasSection, "File_Name", 1, 1, StoreageAreasFileName);
             UseStorageAreas = PfsReadParam<bool>(storageAreasSection, "Include", 1, 1, UseStorageAreas);
 
-            IntPtr OutputSection = PfsGetSection(pfsHandle, "Output", 1);
+            IntPtr outputSection = PfsGetSection(pfsHandle, "Output", 1);
             // OutputMesh defaults to 2; RunEngine treats 3 as a request for an extra mesh pass
             // first.
-            ProjString = PfsReadParam<string>(OutputSection, "Proj_String", 1, 1, ProjString);
-            OutputMesh = PfsReadParam<Int32>(OutputSection, "Output_Mesh", 1, 1, OutputMesh);
-            MaxArea = PfsReadParam<double>(OutputSection, "Max_Area", 1, 1, MaxArea);
-            MaxNodes = PfsReadParam<Int32>(OutputSection, "Max_Nodes", 1, 1, MaxNodes);
+            ProjString = PfsReadParam<string>(outputSection, "Proj_String", 1, 1, ProjString);
+            OutputMesh = PfsReadParam<Int32>(outputSection, "Output_Mesh", 1, 1, OutputMesh);
+            MaxArea = PfsReadParam<double>(outputSection, "Max_Area", 1, 1, MaxArea);
+            MaxNodes = PfsReadParam<Int32>(outputSection, "Max_Nodes", 1, 1, MaxNodes);
             // X1/Y1 and X2/Y2 are opposite corners; RunEngine builds the rectangle as (X1, Y2)
             // upper-left and (X2, Y1) lower-right, so Y2 must be the larger Y.
-            MapAreaX1 = PfsReadParam<double>(OutputSection, "Map_Area_X1", 1, 1, MapAreaX1);
-            MapAreaX2 = PfsReadParam<double>(OutputSection, "Map_Area_X2", 1, 1, MapAreaX2);
-            MapAreaY1 = PfsReadParam<double>(OutputSection, "Map_Area_Y1", 1, 1, MapAreaY1);
-            MapAreaY2 = PfsReadParam<double>(OutputSection, "Map_Area_Y2", 1, 1, MapAreaY2);
-            OutputFileName = PfsReadFilename(OutputSection, "File_Name", 1, 1, OutputFileName);
-            OutputDfs2File = PfsReadParam<bool>(OutputSection, "Output_Dfs2", 1, 1, OutputDfs2File);
+            MapAreaX1 = PfsReadParam<double>(outputSection, "Map_Area_X1", 1, 1, MapAreaX1);
+            MapAreaX2 = PfsReadParam<double>(outputSection, "Map_Area_X2", 1, 1, MapAreaX2);
+            MapAreaY1 = PfsReadParam<double>(outputSection, "Map_Area_Y1", 1, 1, MapAreaY1);
+            MapAreaY2 = PfsReadParam<double>(outputSection, "Map_Area_Y2", 1, 1, MapAreaY2);
+            OutputFileName = PfsReadFilename(outputSection, "File_Name", 1, 1, OutputFileName);
+            OutputDfs2File = PfsReadParam<bool>(outputSection, "Output_Dfs2", 1, 1, OutputDfs2File);
             // OutputDfs2Name has no constructor default, so it stays null unless set here.
-            OutputDfs2Name = PfsReadFilename(OutputSection, "Dfs2_File_Name", 1, 1, OutputDfs2Name);
-            OutputWidth = PfsReadParam<double>(OutputSection, "OutputWidth", 1, 1, OutputWidth);
-            OutputHeight = PfsReadParam<double>(OutputSection, "OutputHeight", 1, 1, OutputHeight);
-            UserSpecifiedSize = PfsReadParam<bool>(OutputSection, "UserSpecifiedSize", 1, 1, UserSpecifiedSize);
+            OutputDfs2Name = PfsReadFilename(outputSection, "Dfs2_File_Name", 1, 1, OutputDfs2Name);
+            OutputWidth = PfsReadParam<double>(outputSection, "OutputWidth", 1, 1, OutputWidth);
+            OutputHeight = PfsReadParam<double>(outputSection, "OutputHeight", 1, 1, OutputHeight);
+            UserSpecifiedSize = PfsReadParam<bool>(outputSection, "UserSpecifiedSize", 1, 1, UserSpecifiedSize);
         }
     }
 }

@@ -151,14 +151,14 @@ namespace LANNOLOR.FloodMapping.Engine
 
                 for (int i = 0; i <= max; i++)
                 {
-                    var tcal = GetTimeStep(cal_times, dfsuStartTime, i, this.TimeStepInSeconds);
+                    var step = GetTimeStep(cal_times, dfsuStartTime, i, this.TimeStepInSeconds);
 
                     var inputIndex = GetTimeStep(this.Times, dfsuStartTime, i, this.TimeStepInSeconds);
 
-                    // When no original step is found, tcal is -1 and that output step is skipped.
-                    if (dictZValues.Keys.Contains(tcal))
+                    // When no original step is found, step is -1 and that output step is skipped.
+                    if (dictZValues.Keys.Contains(step))
                     {
-                        var zValues = dictZValues[tcal];
+                        var zValues = dictZValues[step];
                         WriteDfsuTimeStep(dFile, zValues, i, dFile.TimeStepInSeconds, lstDeleteValues, inputIndex);
                     }
                 }

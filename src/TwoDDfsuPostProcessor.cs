@@ -157,12 +157,12 @@ namespace LANNOLOR.FloodMapping.Engine
                 }
             }
 
-            var num = dictZValues.Count;
+            var numSteps = dictZValues.Count;
             var endTime = dFile.StartDateTime.AddSeconds(dFile.TimeStepInSeconds * (dictZValues.Count - 1));
             var startTime = dFile.StartDateTime;
 
             // Same step count, start and step length: output step i reads 2D step i directly.
-            if (num == NumberOfTimeSteps && startTime == StartTime && dFile.TimeStepInSeconds == TimeStepInSeconds)
+            if (numSteps == NumberOfTimeSteps && startTime == StartTime && dFile.TimeStepInSeconds == TimeStepInSeconds)
             {
                 for (var i = 0; i < dictZValues.Count; i++)
                 {
@@ -200,7 +200,7 @@ namespace LANNOLOR.FloodMapping.Engine
                 var span = endTime - startTime;
                 // Number of 2D-sized steps covering the output span; e.g. a 3600 s span with 600 s
                 // 2D steps gives 6, so 7 steps (0..6) are written.
-                var num2 = Convert.ToInt32(span.TotalSeconds / TimeStepInSeconds);
+                var total = Convert.ToInt32(span.TotalSeconds / TimeStepInSeconds);
                 var oriTimes = new DateTime[dictZValues.Count];
                 for (var i = 0; i < dictZValues.Count; i++)
                 {
@@ -211,7 +211,7 @@ namespace LANNOLOR.FloodMapping.Engine
                 // one step per 2D interval, taking output values from the step at or before each
                 // time.
                 dFile.TimeStepInSeconds = TimeStepInSeconds;
-                for (int i = 0; i <= num2; i++)
+                for (int i = 0; i <= total; i++)
                 {
                     var step = GetTimeStep(oriTimes, startTime, i, TimeStepInSeconds);
                     var index = GetTimeStep(Times, startTime, i, TimeStepInSeconds);

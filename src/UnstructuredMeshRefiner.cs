@@ -203,9 +203,9 @@ namespace LANNOLOR.FloodMapping.Engine
                     CenterPointsWithValues[p] = BathyHandler.GetZValue(p.X, p.Y);
                 }
             }
-            var quad = MeshData.MeshTriangles;
+            var mesh = MeshData.MeshTriangles;
             var quadTree = new QuadTree();
-            var searchTree = quadTree.BuildSearchTree(quad);
+            var searchTree = quadTree.BuildSearchTree(mesh);
             Dictionary<Point, List<float>> floodedAreaValues = new Dictionary<Point, List<float>>();
             Dictionary<Point, int> centerPointsElementIDs = new Dictionary<Point, int>();
             m_isBuildingExculded = true;
@@ -214,7 +214,7 @@ namespace LANNOLOR.FloodMapping.Engine
                 // Position i in the key order is taken as file element i, so the ElementTable
                 // lookup below relies on centres being added in element order with none skipped.
                 var p = CenterPointsWithValues.Keys.ElementAt(i);
-                var firstEle = quadTree.FindElementIDFromSearchTree(p.X, p.Y, quad, searchTree);
+                var firstEle = quadTree.FindElementIDFromSearchTree(p.X, p.Y, mesh, searchTree);
                 centerPointsElementIDs.Add(p, firstEle);
                 var values = GetFloodedAreaValue(p.X, p.Y);
                 floodedAreaValues.Add(p, values);
@@ -259,13 +259,13 @@ namespace LANNOLOR.FloodMapping.Engine
                         ct++;
                         continue;
                     }
-                    int valueCount = quad.Elements[firstEle].VerticesCount;
+                    int valueCount = mesh.Elements[firstEle].VerticesCount;
                     float value = 0f;
                     int validCount = 0;
                     bool anyDelVal = true;
                     for (int i = 0; i < valueCount; i++)
                     {
-                        var node = (MeshNode)quad.Elements[firstEle].GetRawData()[i];
+                        var node = (MeshNode)mesh.Elements[firstEle].GetRawData()[i];
                         float zValue = lstzValue[node.Index];
                         // anyDelVal stays true only if every node is deleted; deleted nodes are
                         // left out of the mean, e.g. nodes 2, deleted, 4 give (2+4)/2 = 3.
