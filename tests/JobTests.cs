@@ -128,7 +128,7 @@ namespace LANNOLOR.FloodMapping.Engine.Tests
             {
                 run.WriteRiver(9f, 10f, 11f);
                 QuadMesh(x => 0, (int)eumItem.eumIWaterLevel, 3, (e, s) => 20f + s).Save(run["twod.dfsu"]);
-                run.Run(1, sections: "[TwoD_Results]\nCount = 1\n[TwoD_Result_1]\nTwoD_File = |twod.dfsu|\nItem_Number = 1\nEndSect // TwoD_Result_1\nEndSect // TwoD_Results\n");
+                run.Run(1, sections: TwoD("twod.dfsu"));
 
                 float[][] level = run.Result();
                 Assert.Equal(100, level[0].Length);
